@@ -165,7 +165,7 @@ namespace TalvoZo
                             {
                                 // Only instance keys whose name contains ProductPrefix are read,
                                 // so other devices with the same VID/PID are skipped.
-                                if (keyThr.Contains(this.ProductPrefix))
+                                if (keyThr.IndexOf(this.ProductPrefix, StringComparison.OrdinalIgnoreCase) >= 0)
                                 {
                                     var rk5 = rk4.OpenSubKey(keyThr).OpenSubKey("Device Parameters");
                                     var name = (string)rk5.GetValue("PortName");

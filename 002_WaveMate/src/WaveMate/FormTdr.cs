@@ -862,11 +862,12 @@ namespace WaveMate
                                     // The plot settings run after the File elements, because the
                                     // cursors need the AxLine objects created by the first
                                     // LoadCaldelixFile.
+                                    // Setting the value raises numUpDownVop_ValueChanged, which
+                                    // rescales distances by the ratio to wasVop, so it comes before
+                                    // the saved axes and cursors, which are already at this VOP.
+                                    numUpDownVop.Value = vop;
                                     SignalPlot.plt.settings.AxesDefaultSet(x1, x2, y1, y2);
                                     SetCursor(c1, c2);
-                                    // Setting the value raises numUpDownVop_ValueChanged, which
-                                    // rescales distances by the ratio to wasVop.
-                                    numUpDownVop.Value = vop;
 
                                     continue;
                                 }

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Tests
@@ -24,7 +25,11 @@ namespace Tests
         readonly Process process;
         readonly List<string> output = new List<string>();
 
-        public CaldelixDeviceProcess(string pid, string mode, params string[] options)
+        public CaldelixDeviceProcess(string pid, string mode, params string[] options) : this(pid, Guid, mode, options)
+        {
+        }
+
+        public CaldelixDeviceProcess(string pid, string guid, string mode, string[] options)
         {
             Pid = pid;
             File.WriteAllBytes(Path.Combine(Folder, "wave1.caldelix"), Bytes(3000));
@@ -32,7 +37,7 @@ namespace Tests
             // tests/bin/<configuration>/net48 -> stubs/CaldelixDevice/bin/<configuration>/net48
             var bin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'));
             string exe = Path.Combine(bin.Parent.Parent.Parent.Parent.FullName, "stubs", "CaldelixDevice", "bin", bin.Parent.Name, bin.Name, "CaldelixDevice.exe");
-            var args = new[] { Model, Uid, Firmware, Vid, pid, Guid, "CALDELIX TDR", Folder, mode, "--stdin" }.Concat(options);
+            var args = new[] { Model, Uid, Firmware, Vid, pid, guid, "CALDELIX TDR", Folder, mode, "--stdin" }.Concat(options);
             process = new Process
             {
                 StartInfo = new ProcessStartInfo("mono", string.Join(" ", args.Select(a => "\"" + a + "\"").Prepend("\"" + exe + "\"")))
@@ -41,7 +46,12 @@ namespace Tests
             process.OutputDataReceived += (s, e) => { lock (output) if (e.Data != null) output.Add(e.Data); };
             process.Start();
             process.BeginOutputReadLine();
-            Assert.True(WaitForLine("READY "), "device stand-in did not start: " + exe);
+            if (!WaitForLine("READY "))
+            {
+                process.Kill();
+                Directory.Delete(Folder, true);
+                throw new TimeoutException("device stand-in did not start: " + exe);
+            }
             lock (output) Where = output.First(l => l.StartsWith("READY ")).Substring(6);
         }
 
@@ -76,8 +86,14 @@ namespace Tests
                 return;
             process.StandardInput.Close();
             if (!process.WaitForExit(15000))
-                process.Kill();
+            {
+                process.Kill(); // no unplugging then: the link goes here, the key below
+                if (Where.StartsWith("/dev/"))
+                    File.Delete(Where);
+            }
             process.WaitForExit();
+            // the hardware key of this test-only VID/PID, with what the device left under it
+            Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Enum\USB\VID_" + Vid + "&PID_" + Pid, false);
         }
 
         public void Dispose()

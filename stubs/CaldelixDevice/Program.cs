@@ -44,12 +44,12 @@ namespace CaldelixDevice
             };
             bool serial = pos.Length > 8 && pos[8] == "serial";
             string product = pos[6];
-            string hwKey = string.Format(@"SYSTEM\CurrentControlSet\Enum\USB\VID_{0}&PID_{1}", pos[3].ToUpperInvariant(), pos[4].ToUpperInvariant());
-            string instanceKey = hwKey + "\\" + product.ToUpperInvariant().Replace(' ', '_') + "_" + device.Uid.ToString("X8");
+            string instanceKey = string.Format(@"SYSTEM\CurrentControlSet\Enum\USB\VID_{0}&PID_{1}\", pos[3].ToUpperInvariant(), pos[4].ToUpperInvariant()) + product.ToUpperInvariant().Replace(' ', '_') + "_" + device.Uid.ToString("X8");
 
             var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
+            var stdinClosed = new ManualResetEvent(false);
             if (opts.Contains("--stdin"))
-                new Thread(() => { while (Console.In.ReadLine() != null) { } Stdlib.raise(Signum.SIGTERM); }) { IsBackground = true }.Start();
+                new Thread(() => { while (Console.In.ReadLine() != null) { } stdinClosed.Set(); }) { IsBackground = true }.Start();
             TcpListener listener = null;
             PtyLink pty = null;
             string where;
@@ -94,17 +94,17 @@ namespace CaldelixDevice
             }
             Console.WriteLine("READY " + where);
 
-            UnixSignal.WaitAny(signals);
+            while (!stdinClosed.WaitOne(100) && !signals.Any(signal => signal.IsSet)) { }
 
             Registry.LocalMachine.DeleteSubKeyTree(instanceKey, false);
-            using (RegistryKey hw = Registry.LocalMachine.OpenSubKey(hwKey, true))
-                if (hw != null && hw.SubKeyCount == 0)
-                    Registry.LocalMachine.DeleteSubKey(hwKey, false);
             if (listener != null)
                 listener.Stop();
             if (pty != null)
                 pty.Dispose();
             Console.WriteLine("UNPLUGGED");
+            Console.Out.Flush();
+            // Ends at once: Mono's shutdown can abort while threads wait in native reads (stdin, pty).
+            Syscall._exit(0);
             return 0;
         }
     }

@@ -39,6 +39,7 @@ namespace WaveMate
             fileList.Dock = DockStyle.Fill;
             fileList.FileTryToOpen += FileList_FileTryToOpen;
             panelFileList.Controls.Add(fileList);
+            fileList.ChangeLocalization();
             fileList.Show();
 
             caldelixServer = new TormeFen.CaldelixServer();
@@ -314,7 +315,7 @@ namespace WaveMate
                 InstallerRequested = false;
                 statusProgress.Visible = false;
                 string msg = UIStrings.GetString("FrmMain_MsgDownloaded") + Environment.NewLine + Path.Combine(InstallerDirectory, e.Name);
-                SetStatus(msg);
+                SetStatus(msg.Replace(Environment.NewLine, " "));
                 MessageBox.Show(this, msg, UIStrings.GetString("MsgBox_Notice", "Notice"), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             else if (caldelixServer.UpdateFwReady && !FirmwareOffered)
@@ -345,7 +346,7 @@ namespace WaveMate
             }
             if (text.Length == 0)
                 text = UIStrings.GetString("FrmMain_MsgNoReleaseNote");
-            MessageBox.Show(this, text, UIStrings.GetString("Menu_Help_ReleaseNotes"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(this, text, UIStrings.GetString("Menu_Help_ReleaseNotes").Replace("&", ""), MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         private void menuHelpAbout_Click(object sender, EventArgs e)

@@ -44,7 +44,7 @@ namespace WaveMate
 
             caldelixServer = new TormeFen.CaldelixServer();
             caldelixServer.NewSoftwareFound += (s, e) => BeginInvoke((Action)(() => CaldelixServer_NewSoftwareFound((TormeFen.NewSoftwareEventArgs)e)));
-            caldelixServer.ReleaseNoteFound += (s, e) => BeginInvoke((Action)ChangeLocalization);
+            caldelixServer.ReleaseNoteFound += (s, e) => BeginInvoke((Action)SetReleaseNotesText);
             caldelixServer.FileDownloadProgress += (s, e) => BeginInvoke((Action)(() => SetProgress(((TormeFen.FileDownloadEventArgs)e).Progress)));
             caldelixServer.FileDownloadComplete += (s, e) => BeginInvoke((Action)(() => CaldelixServer_FileDownloadComplete((TormeFen.FileDownloadEventArgs)e)));
             caldelixServer.FileDownloadFail += (s, e) => BeginInvoke((Action)(() => CaldelixServer_FileDownloadFail()));
@@ -372,6 +372,15 @@ namespace WaveMate
             statusProgress.Value = Math.Max(0, Math.Min(100, progress));
         }
 
+        // The release notes item carries the count of release notes found.
+        private void SetReleaseNotesText()
+        {
+            menuHelpReleaseNotes.Text = UIStrings.GetString("Menu_Help_ReleaseNotes");
+            int notes = caldelixServer.GetUpdateMsgCount();
+            if (notes > 0)
+                menuHelpReleaseNotes.Text += " (" + notes + ")";
+        }
+
         private void menuLanguage_Click(object sender, EventArgs e)
         {
             Settings.Default.Localization = (string)((ToolStripMenuItem)sender).Tag;
@@ -397,10 +406,7 @@ namespace WaveMate
             menuLanguage.Text = UIStrings.GetString("Menu_Language");
             menuHelp.Text = UIStrings.GetString("Menu_Help");
             menuHelpCheckUpdates.Text = UIStrings.GetString("Menu_Help_CheckUpdates");
-            menuHelpReleaseNotes.Text = UIStrings.GetString("Menu_Help_ReleaseNotes");
-            int notes = caldelixServer.GetUpdateMsgCount();
-            if (notes > 0)
-                menuHelpReleaseNotes.Text += " (" + notes + ")";
+            SetReleaseNotesText();
             menuHelpAbout.Text = UIStrings.GetString("Menu_Help_AboutWaveMate");
             menuLanguageEnglish.Checked = Settings.Default.Localization == (string)menuLanguageEnglish.Tag;
             menuLanguageKorean.Checked = Settings.Default.Localization == (string)menuLanguageKorean.Tag;

@@ -131,6 +131,9 @@ namespace Tests
                     main.Show();
                     var status = main.Controls.OfType<StatusStrip>().Single().Items[0];
                     var info = new DeviceInfoReadyEventArgs { MID = CaldelixDeviceProcess.Model, UID = device.Uid, FWV = CaldelixDeviceProcess.Firmware };
+                    // xunit runs each test on a pool thread, and Mono's WinForms context posts to the thread that made the
+                    // process's first control: UpdateCheck's awaits continue on the pool instead, as FormMain's handlers allow.
+                    System.Threading.SynchronizationContext.SetSynchronizationContext(null);
                     var captions = Answer("Yes", () =>
                     {
                         typeof(FormMain).GetMethod("FormDevice_DeviceInfoReady", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(main, new object[] { null, info });

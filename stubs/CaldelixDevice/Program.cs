@@ -27,6 +27,9 @@ namespace CaldelixDevice
 
         static int Main(string[] args)
         {
+            // Sets the console up before any thread starts: when type initialisers race, Mono can hand out a
+            // writer whose new-line is still null, and Console.WriteLine then throws.
+            Console.Out.Flush();
             string[] pos = args.Where(a => !a.StartsWith("--")).ToArray();
             string[] opts = args.Where(a => a.StartsWith("--")).ToArray();
             if (pos.Length < 8 || !Directory.Exists(pos[7]))

@@ -304,7 +304,7 @@ namespace WaveMate
             }
             InstallerRequested = true;
             SetProgress(0);
-            if (!caldelixServer.DownloadInstaller(InstallerDirectory) && InstallerRequested)
+            if (!caldelixServer.DownloadInstaller(InstallerDirectory))
                 CaldelixServer_FileDownloadFail();
         }
 

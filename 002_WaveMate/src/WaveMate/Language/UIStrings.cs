@@ -21,7 +21,7 @@ namespace WaveMate.Language
             string value = null;
             try
             {
-                value = Resources.GetString(key, new CultureInfo(Settings.Default.Localization));
+                value = Resources.GetString(key, CultureInfo.GetCultureInfo(Settings.Default.Localization));
             }
             catch
             {

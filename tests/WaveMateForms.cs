@@ -78,8 +78,8 @@ namespace Tests
             return true;
         }
 
-        // Runs the action, answering each message box it opens with the named button; returns the
-        // message boxes' captions.
+        // Runs the action, answering each message box it opens with the named button (else OK) and taking
+        // each folder dialog as it comes; returns the boxes' and dialogs' captions.
         public static List<string> Answer(string button, Action action)
         {
             var captions = new List<string>();
@@ -87,10 +87,11 @@ namespace Tests
             {
                 timer.Tick += (s, e) =>
                 {
-                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" || f.GetType().Name == "DialogForm").ToList())
                     {
                         captions.Add(box.Text);
-                        var b = box.Controls.OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button);
+                        var buttons = box.Controls.OfType<Button>().ToList();
+                        var b = buttons.FirstOrDefault(x => x.Text.Replace("&", "") == button) ?? buttons.FirstOrDefault(x => x.Text == "OK");
                         if (b != null) b.PerformClick(); else box.Close();
                     }
                 };

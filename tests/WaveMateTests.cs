@@ -104,6 +104,53 @@ namespace Tests
         }
 
         [Fact]
+        public void ExitAsksOnceForEachChangedWindow()
+        {
+            FormTdr tdr = Open();
+            tdr.Controls.Find("wave", true).OfType<TdrFileInfo>().Single().TxtNote.Text = "splice at 9 m";
+            Assert.Equal(new[] { "Warning" }, Answer("Cancel", main.Close));
+            Assert.False(main.IsDisposed);
+            Assert.True(tdr.FileNeedToSave);
+
+            var list = main.Controls.Find("listViewFile", true).OfType<ListView>().Single();
+            list.Columns[0].Width = 123;
+            Assert.Equal(new[] { "Warning" }, Answer("No", main.Close));
+            Assert.True(main.IsDisposed);
+            Assert.Equal(123, WaveMate.Properties.Settings.Default.F_File_Col0);
+        }
+
+        [Fact]
+        public void InstallerDownloadsOffTheWindowThread()
+        {
+            string drive = TempFolder();
+            byte[] installer = new byte[1 << 20];
+            new Random(1).NextBytes(installer);
+            // 99.0.0.0: newer than whatever version the test host reports.
+            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(drive, "YOUR_SOFTWARE_FOLDER_ID")).FullName, "WaveMate_99.0.0.0.exe"), installer);
+            Environment.SetEnvironmentVariable("GOOGLE_DRIVE_DIR", drive);
+            try
+            {
+                var server = (TormeFen.CaldelixServer)typeof(FormMain).GetField("caldelixServer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(main);
+                bool offWindowThread = false;
+                server.FileDownloadProgress += (s, e) => offWindowThread = main.InvokeRequired;
+                var status = main.Controls.OfType<StatusStrip>().Single().Items[0];
+                System.Threading.SynchronizationContext.SetSynchronizationContext(null); // see SyncDeviceTests
+                Answer("Yes", () =>
+                {
+                    main.MainMenuStrip.Items.OfType<ToolStripMenuItem>().Last().DropDownItems[0].PerformClick();
+                    Assert.True(Until(() => status.Text.StartsWith("The installer was downloaded."), 30000), status.Text);
+                });
+                Assert.True(offWindowThread);
+                Assert.Equal(installer, File.ReadAllBytes(Path.Combine(folder, "WaveMate_99.0.0.0.exe")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("GOOGLE_DRIVE_DIR", null);
+                Directory.Delete(drive, true);
+            }
+        }
+
+        [Fact]
         public void FileListShowsConfiguredExtensionsAndFollowsTheFolder()
         {
             File.WriteAllText(Path.Combine(folder, "readme.txt"), "not a waveform");

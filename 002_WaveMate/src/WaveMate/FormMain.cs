@@ -98,17 +98,10 @@ namespace WaveMate
 
         private void FormMain_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Each waveform window asks to save its changes; a cancel keeps the program open.
-            foreach (Form child in MdiChildren)
-            {
-                child.Close();
-                if (!child.IsDisposed && child.Visible)
-                {
-                    e.Cancel = true;
-                    return;
-                }
-            }
-            fileList.SaveSetting();
+            // The framework has already asked each waveform window (CloseReason.MdiFormClosing);
+            // a cancel there arrives here as e.Cancel and keeps the program open.
+            if (!e.Cancel)
+                fileList.SaveSetting();
         }
 
         #endregion
@@ -304,8 +297,13 @@ namespace WaveMate
             }
             InstallerRequested = true;
             SetProgress(0);
-            if (!caldelixServer.DownloadInstaller(InstallerDirectory))
-                CaldelixServer_FileDownloadFail();
+            // The download runs off the UI thread, so the progress bar follows it.
+            string folder = InstallerDirectory;
+            Task.Run(() =>
+            {
+                if (!caldelixServer.DownloadInstaller(folder))
+                    BeginInvoke((Action)CaldelixServer_FileDownloadFail);
+            });
         }
 
         private void CaldelixServer_FileDownloadComplete(TormeFen.FileDownloadEventArgs e)

@@ -30,12 +30,6 @@ namespace Tests {
             Assert.True(done(), "timed out");
         }
 
-        private static byte[] Bytes(int n) {
-            var b = new byte[n];
-            new Random(n).NextBytes(b);
-            return b;
-        }
-
         private static async Task<NewSoftwareEventArgs> CheckSoftware(CaldelixServer server, string version) {
             NewSoftwareEventArgs found = null;
             server.NewSoftwareFound += (s, e) => found = (NewSoftwareEventArgs)e;
@@ -46,8 +40,8 @@ namespace Tests {
 
         [Fact]
         public async Task NewerInstallerIsFoundAndDownloadedWhole() {
-            byte[] setup = Bytes(100000);
-            File.WriteAllBytes(Path.Combine(sw, "WaveMate_1.0.0.0.exe"), Bytes(10));
+            byte[] setup = CaldelixDeviceProcess.Bytes(100000);
+            File.WriteAllBytes(Path.Combine(sw, "WaveMate_1.0.0.0.exe"), CaldelixDeviceProcess.Bytes(10));
             File.WriteAllBytes(Path.Combine(sw, "WaveMate_9.0.0.0.exe"), setup);
             File.WriteAllText(Path.Combine(sw, "WaveMate_ReleaseNote.txt"), "notes");
             var server = new CaldelixServer();
@@ -66,10 +60,10 @@ namespace Tests {
 
         [Fact]
         public async Task NewerFirmwareIsDownloadedIntoStream() {
-            byte[] image = Bytes(5000);
-            File.WriteAllBytes(Path.Combine(fw, "CT-200_1.1.0.0"), Bytes(10));
+            byte[] image = CaldelixDeviceProcess.Bytes(5000);
+            File.WriteAllBytes(Path.Combine(fw, "CT-200_1.1.0.0"), CaldelixDeviceProcess.Bytes(10));
             File.WriteAllBytes(Path.Combine(fw, "CT-200_1.2.0.0"), image);
-            File.WriteAllBytes(Path.Combine(fw, "CT-300_2.0.0.0"), Bytes(20));
+            File.WriteAllBytes(Path.Combine(fw, "CT-300_2.0.0.0"), CaldelixDeviceProcess.Bytes(20));
             var server = new CaldelixServer();
 
             server.UpdateCheck("", "", "CT-200", "1.0.0.0");
@@ -111,7 +105,7 @@ namespace Tests {
 
         [Fact]
         public async Task SameVersionGivesNoVersion() {
-            File.WriteAllBytes(Path.Combine(sw, "WaveMate_1.0.0.0.exe"), Bytes(10));
+            File.WriteAllBytes(Path.Combine(sw, "WaveMate_1.0.0.0.exe"), CaldelixDeviceProcess.Bytes(10));
 
             NewSoftwareEventArgs found = await CheckSoftware(new CaldelixServer(), "1.0.0.0");
             Assert.True(found.Success);
@@ -120,7 +114,7 @@ namespace Tests {
 
         [Fact]
         public async Task InstallerGoneBeforeDownloadFails() {
-            File.WriteAllBytes(Path.Combine(sw, "WaveMate_9.0.0.0.exe"), Bytes(1000));
+            File.WriteAllBytes(Path.Combine(sw, "WaveMate_9.0.0.0.exe"), CaldelixDeviceProcess.Bytes(1000));
             var server = new CaldelixServer();
             bool failed = false;
             server.FileDownloadFail += (s, e) => failed = true;

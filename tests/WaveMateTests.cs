@@ -123,8 +123,7 @@ namespace Tests
         public void InstallerDownloadsOffTheWindowThread()
         {
             string drive = TempFolder();
-            byte[] installer = new byte[1 << 20];
-            new Random(1).NextBytes(installer);
+            byte[] installer = CaldelixDeviceProcess.Bytes(1 << 20);
             // 99.0.0.0: newer than whatever version the test host reports.
             File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(drive, "YOUR_SOFTWARE_FOLDER_ID")).FullName, "WaveMate_99.0.0.0.exe"), installer);
             Environment.SetEnvironmentVariable("GOOGLE_DRIVE_DIR", drive);

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Tests that plug devices into the shared registry or use TalvoZo's shared receive buffers run one at a time.
+    // Tests that plug devices into the shared registry run one at a time.
     [CollectionDefinition("Caldelix device")]
     public class CaldelixDeviceCollection { }
 

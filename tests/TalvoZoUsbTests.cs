@@ -65,6 +65,7 @@ namespace Tests
             var done = new ManualResetEvent(false);
             usb.FileTransferProgress += (s, e) => onProgress?.Invoke();
             usb.FileTransferCompleted += (s, e) => { result = (CompleteEventArgs)e; done.Set(); };
+            usb.FileTransferLists.Clear();
             usb.FileTransferLists.Add(name);
             usb.FileTransferPath = downloads;
             usb.FileTransferAsync();
@@ -76,6 +77,7 @@ namespace Tests
         public void FileTransferDownloadsTheFile()
         {
             int progressEvents = 0;
+            usb.FileTransferStop(); // a stop meant for an earlier transfer does not end this one
             Assert.Equal(usb.DC_SUCCESS, Download("wave1.caldelix", () => progressEvents++).Code);
             Assert.Equal(3, progressEvents); // 1024 + 1024 + 952 bytes
             Assert.Equal(File.ReadAllBytes(Path.Combine(device.Folder, "wave1.caldelix")), File.ReadAllBytes(Path.Combine(downloads, "wave1.caldelix")));
@@ -86,6 +88,7 @@ namespace Tests
         {
             Assert.Equal(usb.DC_FAIL, Download("missing.caldelix").Code);
             Assert.False(File.Exists(Path.Combine(downloads, "missing.caldelix")));
+            Assert.Equal(usb.DC_FAIL, Download("a-name-longer-than-26-chars.caldelix").Code); // the protocol's name field has 26 bytes
         }
 
         [Fact]
@@ -109,6 +112,30 @@ namespace Tests
             Assert.True(usb.SystemUpdateSet(file, null));
             Assert.True(CaldelixDeviceProcess.Poll(usb.SystemUpdate));
             Assert.Equal(usb.DC_DENY, usb.SystemUpdateCode);
+            // bytes given next replace the file given before
+            byte[] image = CaldelixDeviceProcess.Bytes(100);
+            Assert.True(usb.SystemUpdateSet("", image));
+            Assert.True(CaldelixDeviceProcess.Poll(usb.SystemUpdate));
+            Assert.Equal(usb.DC_SUCCESS, usb.SystemUpdateCode);
+            Assert.Equal(image, File.ReadAllBytes(Path.Combine(device.Folder, "firmware.bin")));
+            // a file that is gone fails the update
+            Assert.True(usb.SystemUpdateSet(Path.Combine(downloads, "gone.bin"), null));
+            Assert.True(CaldelixDeviceProcess.Poll(usb.SystemUpdate));
+            Assert.Equal(usb.DC_FAIL, usb.SystemUpdateCode);
+        }
+
+        [Fact]
+        public void SystemUpdateEndsWhenTheDeviceDoesNotAnswer()
+        {
+            using (var hung = new CaldelixDeviceProcess("7E54", "usb", "--firmware-hangs"))
+            {
+                var other = new CaldelixUsb(CaldelixDeviceProcess.Prefix, CaldelixDeviceProcess.Vid, hung.Pid, CaldelixDeviceProcess.Guid);
+                Assert.True(other.Search());
+                Assert.True(other.SystemUpdateSet("", CaldelixDeviceProcess.Bytes(100)));
+                Assert.True(CaldelixDeviceProcess.Poll(other.SystemUpdate, 10000));
+                Assert.True(other.SystemUpdateFrameError);
+                other.StopRunning();
+            }
         }
 
         [Fact]
@@ -133,6 +160,18 @@ namespace Tests
             Assert.True(CaldelixDeviceProcess.Poll(() => result != null, 10000));
             Assert.Equal(usb.DC_FAIL, result.Code);
             Assert.Equal(0, usb.Send(new CaldelixProtocol().MakeFrame(new byte[] { 0x10 }, 1)));
+        }
+
+        [Fact]
+        public void StopRunningDuringAFirmwareUpdateIsNoSuccess()
+        {
+            var started = new ManualResetEvent(false);
+            usb.SystemUpdateProgress += (s, e) => { if (!started.WaitOne(0)) { started.Set(); Thread.Sleep(500); } };
+            Assert.True(usb.SystemUpdateSet("", CaldelixDeviceProcess.Bytes(4096)));
+            usb.SystemUpdate();
+            Assert.True(started.WaitOne(10000));
+            usb.StopRunning();
+            Assert.NotEqual(usb.DC_SUCCESS, usb.SystemUpdateCode);
         }
     }
 }

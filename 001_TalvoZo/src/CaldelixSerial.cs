@@ -167,8 +167,8 @@ namespace TalvoZo
                                 // so other devices with the same VID/PID are skipped.
                                 if (keyThr.IndexOf(this.ProductPrefix, StringComparison.OrdinalIgnoreCase) >= 0)
                                 {
-                                    var rk5 = rk4.OpenSubKey(keyThr).OpenSubKey("Device Parameters");
-                                    var name = (string)rk5.GetValue("PortName");
+                                    var rk5 = rk4.OpenSubKey(keyThr)?.OpenSubKey("Device Parameters");
+                                    var name = (string)rk5?.GetValue("PortName");
                                     // A registry entry can remain after the device is unplugged,
                                     // so a port is listed only if SerialPort.GetPortNames also
                                     // reports it now.
@@ -300,10 +300,9 @@ namespace TalvoZo
         }
 
         /// <summary>
-        /// This buffer is static, so every CaldelixSerial instance in the process shares the same
-        /// received bytes.
+        /// Each CaldelixSerial instance keeps its own received bytes.
         /// </summary>
-        static List<byte> ReceiveBuffer = new List<byte>();
+        List<byte> ReceiveBuffer = new List<byte>();
         private void DataReceiveWorker()
         {
             while (!DataReceiveThreadExit)
@@ -525,8 +524,9 @@ namespace TalvoZo
 
         /// <summary>
         /// A non-empty filename takes precedence and the file is read from disk during the update.
-        /// filedata is stored only when filename is empty, and then it must be non-empty. Each call
-        /// also resets the status so SystemUpdate can start again.
+        /// filedata is stored only when filename is empty, and then it must be non-empty and
+        /// replaces a filename set before. Each call also resets the status so SystemUpdate can
+        /// start again.
         /// </summary>
         public bool SystemUpdateSet(string filename, byte[] filedata)
         {
@@ -538,6 +538,7 @@ namespace TalvoZo
                 } else
                 {
                     SystemUpdateFileData = filedata;
+                    SystemUpdateFilename = string.Empty;
                 }
             } else
             {
@@ -598,6 +599,7 @@ namespace TalvoZo
             if (Send(frame) != frame.Length)
             {
                 SystemUpdateFrameError = true;
+                isSystemUpdating = false;
                 return;
             }
             sw.Start();
@@ -610,6 +612,7 @@ namespace TalvoZo
                 if (sw.ElapsedMilliseconds > FRAME_TIMEOUT)
                 {
                     SystemUpdateFrameError = true;
+                    isSystemUpdating = false;
                     return;
                 }
             }
@@ -620,6 +623,7 @@ namespace TalvoZo
             if (Send(frame) != frame.Length)
             {
                 SystemUpdateFrameError = true;
+                isSystemUpdating = false;
                 return;
             }
             // Short pause after sending the key reply before the file-size frame is sent.
@@ -631,9 +635,18 @@ namespace TalvoZo
             if (SystemUpdateFilename.Length > 0)
             {
                 FileInfo fi = new FileInfo(SystemUpdateFilename);
-                // Convert.ToUInt32 throws for files larger than UInt32.MaxValue bytes, because the
-                // size is sent to the device as 4 bytes.
-                fileSize = Convert.ToUInt32(fi.Length);
+                // A missing or unreadable file, or one larger than UInt32.MaxValue bytes (the size
+                // is sent to the device as 4 bytes), ends the update as DC_FAIL.
+                try
+                {
+                    fileSize = Convert.ToUInt32(fi.Length);
+                }
+                catch
+                {
+                    SystemUpdateCode = DC_FAIL;
+                    isSystemUpdating = false;
+                    return;
+                }
             }
             else
             {
@@ -645,6 +658,7 @@ namespace TalvoZo
             if (Send(frame) != frame.Length)
             {
                 SystemUpdateFrameError = true;
+                isSystemUpdating = false;
                 return;
             }
             sw.Restart();
@@ -652,6 +666,12 @@ namespace TalvoZo
             {
                 if (SystemUpdateThreadExit)
                 {
+                    return;
+                }
+                if (sw.ElapsedMilliseconds > FRAME_TIMEOUT)
+                {
+                    SystemUpdateFrameError = true;
+                    isSystemUpdating = false;
                     return;
                 }
             }
@@ -731,6 +751,7 @@ namespace TalvoZo
                 if (Send(frame) != frame.Length)
                 {
                     SystemUpdateFrameError = true;
+                    isSystemUpdating = false;
                     return;
                 }
                 // Repeats until the current packet is acknowledged. NOACK resends the same frame
@@ -747,6 +768,7 @@ namespace TalvoZo
                         if (sw.ElapsedMilliseconds > FRAME_TIMEOUT)
                         {
                             SystemUpdateFrameError = true;
+                            isSystemUpdating = false;
                             return;
                         }
                         
@@ -775,6 +797,7 @@ namespace TalvoZo
                         if (Send(frame) != frame.Length)
                         {
                             SystemUpdateFrameError = true;
+                            isSystemUpdating = false;
                             return;
                         }
                     }
@@ -784,8 +807,12 @@ namespace TalvoZo
                 packetCounter++;
                 // Example: fileSize 100 after two packets leaves 36 remaining, so Progress =
                 // 6400/100 = 64.
-                e.Progress = (int)(100 * (fileSize - remainingLength)) / (int)fileSize;
+                e.Progress = (int)(100L * (fileSize - remainingLength) / fileSize);
                 OnSystemUpdateProgress(e);
+            }
+            if (SystemUpdateThreadExit)
+            {
+                return;
             }
             sw2.Stop();
             Debug.WriteLine("firmware update spend {0}ms", sw2.Elapsed.TotalMilliseconds);
@@ -1001,6 +1028,7 @@ namespace TalvoZo
         private void FileTransferInit()
         {
             isFileTransfering = false;
+            FileTransferExit = false;
             FileTransferCode = DC_NONE;
         }
         private void FileTransferErrorFlag(byte code)
@@ -1031,8 +1059,9 @@ namespace TalvoZo
         {
             isFileTransfering = true;
 
-            // Only the first name in FileTransferLists is requested in one run.
-            if (FileTransferLists.Count == 0 || FileTransferLists[0].Length == 0)
+            // Only the first name in FileTransferLists is requested in one run, and it must fit the
+            // 26-byte name field.
+            if (FileTransferLists.Count == 0 || FileTransferLists[0].Length == 0 || FileTransferLists[0].Length > 26)
             {
                 // 예외사항
                 FileTransferErrorFlag(DC_FAIL);
@@ -1239,7 +1268,7 @@ namespace TalvoZo
                         packetCounter++;
                         // Example: fileSize 2500 after the first chunk leaves 1476 remaining, so
                         // Progress = 102400/2500 = 40.
-                        e.Progress = (int)(100 * (fileSize - remainingLength)) / (int)fileSize;
+                        e.Progress = (int)(100L * (fileSize - remainingLength) / fileSize);
                         OnFileTransferProgress(e);
                     }
                 }

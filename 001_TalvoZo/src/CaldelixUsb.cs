@@ -38,10 +38,10 @@ namespace TalvoZo
         private const int MAX_PACKET_SIZE = 1030;
         private byte[] Received = new byte[MAX_PACKET_SIZE];
         /// <summary>
-        /// This buffer is static, so every instance shares it. Leftover bytes from one device or
-        /// worker can be seen by the next DataReceive call.
+        /// Each instance keeps its own buffer. Leftover bytes from one worker can be seen by the
+        /// next DataReceive call.
         /// </summary>
-        private static List<byte> ReceiveBuffer = new List<byte>();
+        private List<byte> ReceiveBuffer = new List<byte>();
         private List<byte> FrameMsg = new List<byte>();
         private ManualResetEvent ReadTimeoutObject = new ManualResetEvent(false);
         // USB Device Protocol
@@ -174,8 +174,8 @@ namespace TalvoZo
                     {
                         foreach (MadWizard.WinUSBNet.USBDeviceInfo info in devices)
                         {
-                            // Each candidate replaces usbDevice. If nothing matches, usbDevice is
-                            // left as the last device tried while usbInterface stays null.
+                            // Each candidate replaces usbDevice, and one that does not match is
+                            // disposed. If nothing matches, usbInterface stays null.
                             usbDevice = new MadWizard.WinUSBNet.USBDevice(info);
                             if (usbDevice != null && usbDevice.Interfaces.Count() > 0)
                             {
@@ -197,6 +197,7 @@ namespace TalvoZo
                                     }
                                 }
                             }
+                            usbDevice.Dispose();
                         }
                     }
                 }
@@ -445,14 +446,17 @@ namespace TalvoZo
         // 펌웨어 업데이트 함수
         public bool SystemUpdateSet(string filename, byte[] filedata)
         {
-            // An empty filename means the in-memory data is used. A non-empty filename wins, and
-            // filedata is ignored. filename must not be null.
+            // An empty filename means the in-memory data is used, and a filename set before is
+            // dropped. A non-empty filename wins, and filedata is ignored. filename must not be null.
             if (filename.Length == 0) // 파일 네임을 별도로 지정해 주었을 경우
             {
                 if (filedata == null || filedata.Length == 0) // 파일 데이터가 없다면
                     return false;
                 else
+                {
                     SystemUpdateFileData = filedata;
+                    SystemUpdateFilename = string.Empty;
+                }
             }
             else
                 SystemUpdateFilename = filename; // 펌웨어 업데이트 파일 경로 설정
@@ -528,9 +532,16 @@ namespace TalvoZo
             if (SystemUpdateFilename.Length > 0)
             {
                 FileInfo fi = new FileInfo(SystemUpdateFilename);
-                // Convert.ToUInt32 throws for files of 4 GiB or more. That exception is not caught
-                // inside this worker.
-                targetFileSize = Convert.ToUInt32(fi.Length);
+                // A missing or unreadable file, or one of 4 GiB or more, ends the update as DC_FAIL.
+                try
+                {
+                    targetFileSize = Convert.ToUInt32(fi.Length);
+                }
+                catch
+                {
+                    SystemUpdateCode = DC_FAIL;
+                    goto _exit;
+                }
             }
             else
             {
@@ -544,12 +555,16 @@ namespace TalvoZo
             }
             stopWatch.Restart();
             DataReceiveInit(1);
-            // This wait for the size acknowledgement has no timeout and only ends on exit or on
-            // any 1-byte frame.
+            // This wait for the size acknowledgement ends on exit, on timeout or on any 1-byte frame.
             while(!DataReceive(1))
             {
                 if (SystemUpdateThreadExit == true)
                     goto _exit;
+                if (stopWatch.ElapsedMilliseconds > FRAME_TIMEOUT)
+                {
+                    SystemUpdateFrameError = true;
+                    goto _exit;
+                }
             }
             // A reply that is neither ACK, END nor BUSY is treated as acceptance and the upload
             // goes on.
@@ -602,7 +617,7 @@ namespace TalvoZo
             byte[] Data = new byte[Length];
             ProgressEventArgs pe = new ProgressEventArgs();
             System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
-            // Leaving the loop on exit still sets DC_SUCCESS below.
+            // Leaving the loop on exit skips DC_SUCCESS below.
             while (LeftByte > 0 && SystemUpdateThreadExit == false)
             {
                 Array.Clear(Data, 0, Data.Length);
@@ -664,11 +679,11 @@ namespace TalvoZo
                 };
                 LeftByte -= LTX;
                 FileIndex++;
-                // The percentage is computed in int. 100 * bytes sent overflows once more than
-                // about 21 MB have been sent.
-                pe.Progress = (int)(100 * (targetFileSize - LeftByte)) / (int)targetFileSize;
+                pe.Progress = (int)(100L * (targetFileSize - LeftByte) / targetFileSize);
                 OnSystemUpdateProgress(pe);
             }
+            if (SystemUpdateThreadExit == true)
+                goto _exit;
             sw.Stop();
             TimeSpan ts = sw.Elapsed;
             SystemUpdateCode = DC_SUCCESS; 
@@ -864,6 +879,7 @@ namespace TalvoZo
         private void FileTransferInit()
         {
             isFileTransfering = false;
+            FileTransferExit = false;
             FileTransferCode = DC_NONE;
         }
         private void FileTransferErrorFlag(byte code)
@@ -895,7 +911,7 @@ namespace TalvoZo
         private void FileTransferWorker()
         {
             isFileTransfering = true;
-            if (FileTransferLists.Count == 0 || FileTransferLists[0].Length == 0)
+            if (FileTransferLists.Count == 0 || FileTransferLists[0].Length == 0 || FileTransferLists[0].Length > 26)
             {
                 FileTransferErrorFlag(DC_FAIL);
                 return;
@@ -927,8 +943,7 @@ namespace TalvoZo
             }
             System.Threading.Thread.Sleep(100);
             byte[] filename = new byte[26];
-            // The name is copied into a fixed 26-byte, zero-padded field. Names longer than 26
-            // characters make Array.Copy throw.
+            // The name is copied into a fixed 26-byte, zero-padded field. Longer names failed above.
             System.Array.Copy(ASCIIEncoding.ASCII.GetBytes(FileTransferLists[0]), filename, FileTransferLists[0].Length);
             frame = caldelixProtocol.MakeFrame(BitConverter.GetBytes(0), 4, filename, (byte)filename.Length);
             if (Send(frame) != frame.Length)
@@ -1065,9 +1080,7 @@ namespace TalvoZo
                             fs.Write(FrameMsg.GetRange(4, LTX).ToArray(), 0, LTX);
                         }
                         FileIndex++;
-                        // Progress is integer arithmetic. 100 * received bytes overflows past
-                        // about 21 MB.
-                        pe.Progress = (int)(100 * (targetFileSize - LeftByte)) / (int)targetFileSize;
+                        pe.Progress = (int)(100L * (targetFileSize - LeftByte) / targetFileSize);
                         OnFileTransferProgress(pe);
                     }
                 }
@@ -1119,11 +1132,11 @@ namespace TalvoZo
             {
                 if (RemoteControlThread == null || (RemoteControlThread != null && !RemoteControlThread.IsAlive))
                 {
+                    // The key is stored before Start, so the worker sends it. A key of 0 is not
+                    // sent after the session opens.
+                    RemoteControlKey = key;
                     RemoteControlThread = new Thread(RemoteControlWorker);
                     RemoteControlThread.Start();
-                    // The key is stored after Start, so the worker may read the previous value. A
-                    // key of 0 is not sent after the session opens.
-                    RemoteControlKey = key;
                 }
                 return true;
             }

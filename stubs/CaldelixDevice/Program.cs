@@ -23,7 +23,7 @@ namespace CaldelixDevice
 {
     static class Program
     {
-        const string Usage = "CaldelixDevice <model> <serial, 8 hex> <firmware a.b.c.d> <VID> <PID> <interface GUID> <product> <folder> [usb|serial] [--driver-missing] [--max-firmware=<bytes>] [--stdin]";
+        const string Usage = "CaldelixDevice <model> <serial, 8 hex> <firmware a.b.c.d> <VID> <PID> <interface GUID> <product> <folder> [usb|serial] [--driver-missing] [--max-firmware=<bytes>] [--firmware-hangs] [--stdin]";
 
         static int Main(string[] args)
         {
@@ -43,7 +43,8 @@ namespace CaldelixDevice
                 Uid = Convert.ToUInt32(pos[1], 16),
                 Firmware = pos[2].Split('.').Select(byte.Parse).ToArray(),
                 Folder = pos[7],
-                MaxFirmware = opts.Where(o => o.StartsWith("--max-firmware=")).Select(o => long.Parse(o.Substring(15))).DefaultIfEmpty(4 << 20).First()
+                MaxFirmware = opts.Where(o => o.StartsWith("--max-firmware=")).Select(o => long.Parse(o.Substring(15))).DefaultIfEmpty(4 << 20).First(),
+                FirmwareHangs = opts.Contains("--firmware-hangs")
             };
             bool serial = pos.Length > 8 && pos[8] == "serial";
             string product = pos[6];
@@ -118,6 +119,7 @@ namespace CaldelixDevice
         public uint Uid;
         public byte[] Firmware;
         public long MaxFirmware;
+        public bool FirmwareHangs; // a hung device: the firmware update's size frame gets no answer
         public const string FirmwareFile = "firmware.bin";
 
         // Names the protocol can carry (26 ASCII bytes), the received firmware image left out.
@@ -399,6 +401,11 @@ namespace CaldelixDevice
             if (sizeMsg == null || sizeMsg.Length != 4)
                 return;
             uint size = BitConverter.ToUInt32(sizeMsg, 0);
+            if (device.FirmwareHangs)
+            {
+                Log("firmware update: {0} bytes not answered", size);
+                return;
+            }
             if (size == 0 || size > device.MaxFirmware)
             {
                 Send(size == 0 ? protocol.A_END : protocol.A_BUSY);

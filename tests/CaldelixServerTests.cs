@@ -78,6 +78,16 @@ namespace Tests {
             bool found = false;
             server.ReleaseNoteFound += (s, e) => found = true;
 
+            // a note file held open by another program is skipped, and the check goes on; the context
+            // stands for the window's, where an exception that escapes ends the program
+            var window = new RecordingContext();
+            System.Threading.SynchronizationContext.SetSynchronizationContext(window);
+            using (new FileStream(Path.Combine(Path.GetTempPath(), "WaveMate_ReleaseNote.txt"), FileMode.Create, FileAccess.Write, FileShare.None)) {
+                server.ReleaseNoteCheck("WaveMate", "");
+                await Until(() => server.SwReleaseNotePath.Length > 0);
+                await Task.Delay(500);
+            }
+            Assert.Null(window.Escaped);
             server.ReleaseNoteCheck("WaveMate", "");
             try {
                 await Until(() => found);
@@ -86,6 +96,14 @@ namespace Tests {
                 await Until(() => Text(server.SwReleaseNotePath) == "9.0.0.0: faster sync");
             } finally {
                 File.Delete(server.SwReleaseNotePath);
+            }
+        }
+
+        // Runs posted work on the pool and keeps what it throws.
+        private class RecordingContext : System.Threading.SynchronizationContext {
+            public Exception Escaped;
+            public override void Post(System.Threading.SendOrPostCallback d, object state) {
+                System.Threading.ThreadPool.QueueUserWorkItem(_ => { try { d(state); } catch (Exception e) { Escaped = e; } });
             }
         }
 

@@ -96,6 +96,20 @@ namespace Tests
         [Fact]
         public void MissingDriverIsInstalledThenTheDeviceIsFound()
         {
+            // an installer that cannot be started gives its error, and the install ends
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = folder;
+            try
+            {
+                System.Threading.Tasks.Task<int> install = null;
+                Assert.Equal(new[] { "Error" }, Answer("OK", () => install = new TormeFen.CaldelixDriver().DriverInstall()));
+                Assert.True(install.Wait(5000));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+
             using (var device = Plug("--driver-missing"))
             {
                 using (var form = new FormDevice(folder))

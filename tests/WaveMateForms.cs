@@ -15,12 +15,12 @@ namespace Tests
     {
         // A CALDELIX5000 file: launch pulse (peak and cursor 1) at sample 20, a reflection at
         // sample 400 (cursor 2), 0.25 ns a sample, VOP 66 %, with valid header and data CRCs.
-        public static byte[] Caldelix(uint uid = 0x1234ABCD)
+        public static byte[] Caldelix(uint uid = 0x1234ABCD, byte unit = 1, byte month = 1)
         {
             const int fine = 100, samples = 2000;
-            var file = new List<byte> { 1, 2, 3, 4, 24, 1, 15, 14, 30, 5 };
+            var file = new List<byte> { 1, 2, 3, 4, 24, month, 15, 14, 30, 5 };
             file.AddRange(BitConverter.GetBytes(uid));
-            file.Add(1);                                         // meter
+            file.Add(unit);                                      // 1 meter, 0 feet
             file.AddRange(BitConverter.GetBytes((ushort)3));     // pulse 25 ns
             file.AddRange(BitConverter.GetBytes((ushort)660));   // VOP 66.0
             file.Add(0);                                         // 50 ohm

@@ -51,6 +51,12 @@ namespace Tests
             var returnLoss = Find<TableLayoutPanel>(tdr, "tlpReturnLoss");
             Assert.Equal("0.0", returnLoss.GetControlFromPosition(1, 0).Text);
             Assert.Equal("3.8", returnLoss.GetControlFromPosition(1, 1).Text);
+
+            // a file measured in feet opens in feet
+            File.WriteAllBytes(Path.Combine(folder, "feet.caldelix"), Caldelix(unit: 0));
+            FormTdr feet = Open("feet.caldelix");
+            Assert.True(Find<RadioButton>(feet, "radioBtnFeet").Checked);
+            Assert.Equal("30.835ft", Find<Label>(feet, "lblDistance").Text);
         }
 
         [Fact]
@@ -64,6 +70,14 @@ namespace Tests
             Assert.Null(tdr);
             Assert.Empty(main.MdiChildren);
             Assert.Equal(new[] { "Error" }, captions);
+
+            // a month out of range, and a .btrx that is no archive, are refused the same way
+            File.WriteAllBytes(Path.Combine(folder, "month13.caldelix"), Caldelix(month: 13));
+            File.WriteAllText(Path.Combine(folder, "broken.btrx"), "not an archive");
+            foreach (string name in new[] { "month13.caldelix", "broken.btrx" })
+                Assert.Equal(new[] { "Error" }, Answer("OK", () => tdr = Open(name)));
+            Assert.Null(tdr);
+            Assert.Empty(main.MdiChildren);
         }
 
         [Fact]
@@ -87,19 +101,33 @@ namespace Tests
             Assert.EndsWith(" *", tdr.TabText);
             Assert.Equal("WaveMate - wave.caldelix *", main.Text);
 
-            // Closing with changes asks to save; Cancel keeps the window.
+            // Closing with changes asks to save; Cancel keeps the window, and so does Yes with the
+            // save dialog cancelled.
             Assert.Equal(new[] { "Warning" }, Answer("Cancel", tdr.Close));
             Assert.False(tdr.IsDisposed);
+            Assert.Equal(2, Answer("Yes", tdr.Close).Count);
+            Assert.False(tdr.IsDisposed);
 
+            // saved under a culture that writes a decimal comma
+            Find<NumericUpDown>(tdr, "numUpDownVop").Value = 70.5m;
             string btrx = Path.Combine(folder, "wave.btrx");
-            Assert.True(tdr.SaveFile(btrx));
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.True(tdr.SaveFile(btrx));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
             Assert.False(tdr.FileNeedToSave);
             string distance = Find<Label>(tdr, "lblDistance").Text;
             tdr.Close();
 
             FormTdr reopened = Open("wave.btrx");
             Assert.Equal("splice at 9 m", reopened.Controls.Find("wave", true).OfType<TdrFileInfo>().Single().TxtNote.Text);
-            Assert.Equal(70m, Find<NumericUpDown>(reopened, "numUpDownVop").Value);
+            Assert.Equal(70.5m, Find<NumericUpDown>(reopened, "numUpDownVop").Value);
             Assert.Equal(distance, Find<Label>(reopened, "lblDistance").Text);
         }
 
@@ -158,6 +186,16 @@ namespace Tests
             File.WriteAllBytes(Path.Combine(folder, "new.caldelix"), Caldelix());
             Assert.True(Until(() => list.Items.Count == 3));
             Assert.Equal(new[] { "new.caldelix", "old.btrx", "wave.caldelix" }, list.Items.Cast<ListViewItem>().Select(i => i.Text).OrderBy(n => n));
+
+            // Last Modified sorts by time, not by the date's text
+            File.SetLastWriteTime(Path.Combine(folder, "old.btrx"), new DateTime(2023, 12, 1));
+            File.SetLastWriteTime(Path.Combine(folder, "wave.caldelix"), new DateTime(2024, 1, 5));
+            File.SetLastWriteTime(Path.Combine(folder, "new.caldelix"), new DateTime(2024, 2, 1));
+            Assert.True(Until(() => list.Items.Cast<ListViewItem>().All(i => !i.SubItems[1].Text.Contains(DateTime.Now.Year.ToString()))));
+            typeof(ListView).GetMethod("OnColumnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(list, new object[] { new ColumnClickEventArgs(1) });
+            var byTime = new[] { "old.btrx", "wave.caldelix", "new.caldelix" };
+            var names = list.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
+            Assert.True(names.SequenceEqual(byTime) || names.SequenceEqual(Enumerable.Reverse(byTime)), string.Join(", ", names));
         }
 
         [Fact]

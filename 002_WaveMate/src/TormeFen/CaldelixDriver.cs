@@ -33,13 +33,14 @@ namespace TormeFen
 
             try
             {
-                // If Start throws, Exited never fires, so the returned task never completes.
+                // If Start throws, Exited never fires, so the task completes here with -1.
                 check.Start();
             }
             catch
             {
                 if (check != null) check.Dispose();
                 MessageBox.Show("Driver install error.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                tcs.SetResult(-1);
             }
 
             return tcs.Task;

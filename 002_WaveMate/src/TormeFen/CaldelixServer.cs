@@ -174,8 +174,13 @@ namespace TormeFen {
                 }
                 if (FwReleaseNote != null) {
                     FwReleaseNotePath = ReleaseNoteDirectory + FwReleaseNote.Name;
-                    using (var stream = new System.IO.FileStream(FwReleaseNotePath, System.IO.FileMode.Create, System.IO.FileAccess.Write)) {
-                        DownloadFile(FwReleaseNote, stream, false);
+                    try {
+                        using (var stream = new System.IO.FileStream(FwReleaseNotePath, System.IO.FileMode.Create, System.IO.FileAccess.Write)) {
+                            DownloadFile(FwReleaseNote, stream, false);
+                        }
+                    }
+                    catch (IOException) {
+                        // the note's file is in use: no note this time
                     }
                 }
             }
@@ -188,8 +193,13 @@ namespace TormeFen {
                 }
                 if (SwReleaseNote != null) {
                     SwReleaseNotePath = ReleaseNoteDirectory + SwReleaseNote.Name;
-                    using (var stream = new FileStream(SwReleaseNotePath, FileMode.Create, System.IO.FileAccess.Write)) {
-                        DownloadFile(SwReleaseNote, stream, false);
+                    try {
+                        using (var stream = new FileStream(SwReleaseNotePath, FileMode.Create, System.IO.FileAccess.Write)) {
+                            DownloadFile(SwReleaseNote, stream, false);
+                        }
+                    }
+                    catch (IOException) {
+                        // the note's file is in use: no note this time
                     }
                 }                
             }
@@ -315,8 +325,7 @@ namespace TormeFen {
             };
             try {
                 UpdateDownloading = true;
-                request.Download(stream);
-                return true;
+                return request.Download(stream).Status == DownloadStatus.Completed;
             }
             catch (Exception) {
                 UpdateDownloading = false;

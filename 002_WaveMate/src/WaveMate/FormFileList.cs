@@ -130,7 +130,7 @@ namespace WaveMate
                 foreach (FileInfo file in files)
                 {
                     lvi = new ListViewItem(file.Name);
-                    lvi.SubItems.Add(file.LastWriteTime.ToShortDateString() + " " + file.LastWriteTime.ToShortTimeString());
+                    lvi.SubItems.Add(file.LastWriteTime.ToShortDateString() + " " + file.LastWriteTime.ToShortTimeString()).Tag = file.LastWriteTime;
                     listViewFile.Items.Add(lvi);
                 }
             }
@@ -145,6 +145,7 @@ namespace WaveMate
                     Watcher.Created -= new FileSystemEventHandler(OnChanged);
                     Watcher.Deleted -= new FileSystemEventHandler(OnChanged);
                     Watcher.Renamed -= new RenamedEventHandler(OnRenamed);
+                    Watcher.Dispose();
                 }
                 Watchers.Clear();
                 if (dinfo.Exists)
@@ -292,7 +293,11 @@ namespace WaveMate
         public int Compare(object x, object y)
         {
             int returnVal = -1;
-            returnVal = String.Compare(((ListViewItem)x).SubItems[col].Text, ((ListViewItem)y).SubItems[col].Text);
+            // A column that keeps its time in Tag (Last Modified) sorts by that time, not by its text.
+            if (((ListViewItem)x).SubItems[col].Tag is DateTime)
+                returnVal = DateTime.Compare((DateTime)((ListViewItem)x).SubItems[col].Tag, (DateTime)((ListViewItem)y).SubItems[col].Tag);
+            else
+                returnVal = String.Compare(((ListViewItem)x).SubItems[col].Text, ((ListViewItem)y).SubItems[col].Text);
 
             // Negating the result reverses the order for descending sorts.
             if (ord == SortOrder.Descending)

@@ -131,8 +131,19 @@ namespace WaveMate
             Filetabs = new List<TabPage>();
             FileInfos = new List<TdrFileInfo>();
 
-            // The lists must exist before LoadFile, because LoadCaldelixFile appends to them.
-            if (!LoadFile(filename))
+            // The lists must exist before LoadFile, because LoadCaldelixFile appends to them. A
+            // file that makes loading throw (an archive that is no zip, a date out of range) is
+            // corrupted as well.
+            bool loaded;
+            try
+            {
+                loaded = LoadFile(filename);
+            }
+            catch
+            {
+                loaded = false;
+            }
+            if (!loaded)
             {
             	Close();
                 MessageBox.Show(UIStrings.GetString("FrmTdr_MsgFileCorrupted", "Data file is corrupted.") + Environment.NewLine + filename, UIStrings.GetString("MsgBox_Error", "Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -162,8 +173,8 @@ namespace WaveMate
 
         private void FormTdr_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Choosing Yes does not stop closing when the save fails or its dialog is cancelled.
-            // Only Cancel keeps the form open.
+            // Cancel keeps the form open, and so does Yes when the save fails or its dialog is
+            // cancelled.
             if(FileNeedToSave)
             {
                 Focus();
@@ -171,6 +182,11 @@ namespace WaveMate
                 if(dr == DialogResult.Yes)
                 {
                     ReadyForSaveFile();
+                    if (FileNeedToSave)
+                    {
+                        e.Cancel = true;
+                        return;
+                    }
                 }
                 else if(dr == DialogResult.Cancel)
                 {
@@ -628,15 +644,14 @@ namespace WaveMate
             wr.WriteEndElement();
 
             wr.WriteStartElement("Plot");
-            // Numbers are written with the current culture, and LoadFile reads them back with
-            // XmlReader, which expects invariant form.
-            wr.WriteElementString("X1", SignalPlot.plt.settings.axisX.x1.ToString());
-            wr.WriteElementString("X2", SignalPlot.plt.settings.axisX.x2.ToString());
-            wr.WriteElementString("Y1", SignalPlot.plt.settings.axisY.x1.ToString());
-            wr.WriteElementString("Y2", SignalPlot.plt.settings.axisY.x2.ToString());
-            wr.WriteElementString("Cursor1", Cursors[0].ToString());
-            wr.WriteElementString("Cursor2", Cursors[1].ToString());
-            wr.WriteElementString("VOP", numUpDownVop.Value.ToString());
+            // Numbers are written in invariant form, the form XmlReader reads back in LoadFile.
+            wr.WriteElementString("X1", SignalPlot.plt.settings.axisX.x1.ToString(CultureInfo.InvariantCulture));
+            wr.WriteElementString("X2", SignalPlot.plt.settings.axisX.x2.ToString(CultureInfo.InvariantCulture));
+            wr.WriteElementString("Y1", SignalPlot.plt.settings.axisY.x1.ToString(CultureInfo.InvariantCulture));
+            wr.WriteElementString("Y2", SignalPlot.plt.settings.axisY.x2.ToString(CultureInfo.InvariantCulture));
+            wr.WriteElementString("Cursor1", Cursors[0].ToString(CultureInfo.InvariantCulture));
+            wr.WriteElementString("Cursor2", Cursors[1].ToString(CultureInfo.InvariantCulture));
+            wr.WriteElementString("VOP", numUpDownVop.Value.ToString(CultureInfo.InvariantCulture));
             wr.WriteEndElement();
 
             wr.WriteEndElement();
@@ -815,7 +830,10 @@ namespace WaveMate
                                         // Read the document to a buffer (byte array)
                                         int iMax = 2000000;
                                         byte[] docBuffer = new byte[iMax];
-                                        int iBytesRead = stream.Read(docBuffer, 0, iMax);
+                                        // A compressed entry can return its data over several reads.
+                                        int iBytesRead = 0, iRead;
+                                        while ((iRead = stream.Read(docBuffer, iBytesRead, iMax - iBytesRead)) > 0)
+                                            iBytesRead += iRead;
                                         Array.Resize(ref docBuffer, iBytesRead);
 
                                         if (LoadCaldelixFile(fpath, docBuffer))
@@ -1009,7 +1027,7 @@ namespace WaveMate
             header.Version[3] = file[_pos++];
 
             // The year is stored as an offset from 2000. Out-of-range month, day or time bytes
-            // make the DateTime constructor throw.
+            // make the DateTime constructor throw, and the file is refused as corrupted.
             DateTime dt = new DateTime(2000 + file[_pos++],
                                         file[_pos++],
                                         file[_pos++],
@@ -1169,6 +1187,10 @@ namespace WaveMate
             header.Cursor1 = header.Cursor1 / DIGITAL_ZOOM_X - fine_zero;
             header.Cursor2 = header.Cursor2 / DIGITAL_ZOOM_X - fine_zero;
 
+            // The first file's unit is chosen before any distance is computed, so the axis, the
+            // cursors and the default axes come out in that unit.
+            if (Fileheaders.Count == 1)
+                radioBtnFeet.Checked = header.Unit == UNIT_FEET;
             // The X axis is distance from ZeroPoint, so samples before the zero point get negative
             // distances.
             double[] xs = GetDistanceAxis(header.ZeroPoint, tmp_data.Length, header.Step, header.Vop);
@@ -1787,6 +1809,8 @@ namespace WaveMate
                 rb.SelectionStart = rb.Rtf.Length; // Paste on the last
                 rb.Paste(DataFormats.GetFormat(DataFormats.Rtf));
 
+                rbDetail.Dispose();
+
                 // refresh images
                 Application.DoEvents(); // Issue
                 try
@@ -2134,10 +2158,10 @@ namespace WaveMate
             float height = 0.0f; // Margin 10
             // Must use the same labels, width and 10 px gaps as the notes column drawn in
             // PrintDocument2_PrintPage, or the page-break estimate will not match.
-            height += e.Graphics.MeasureString("Operator: " + info.TxtOperator.Text, font, width, fmt).Height + 10.0f;
-            height += e.Graphics.MeasureString("Location: " + info.TxtLocation.Text, font, width, fmt).Height + 10.0f;
-            height += e.Graphics.MeasureString("Tag: " + info.TxtTag.Text, font, width, fmt).Height + 10.0f;
-            height += e.Graphics.MeasureString("Note: " + info.TxtNote.Text, font, width, fmt).Height;
+            height += e.Graphics.MeasureString(UIStrings.GetString("FrmTdr_LblOperator", "Operator") + ": " + info.TxtOperator.Text, font, width, fmt).Height + 10.0f;
+            height += e.Graphics.MeasureString(UIStrings.GetString("FrmTdr_LblLocation", "Location") + ": " + info.TxtLocation.Text, font, width, fmt).Height + 10.0f;
+            height += e.Graphics.MeasureString(UIStrings.GetString("FrmTdr_LblTag", "Tag") + ": " + info.TxtTag.Text, font, width, fmt).Height + 10.0f;
+            height += e.Graphics.MeasureString(UIStrings.GetString("FrmTdr_LblNote", "Note") + ": " + info.TxtNote.Text, font, width, fmt).Height;
 
             return height;
         }

@@ -108,8 +108,9 @@ namespace Tests
             Assert.Equal(2, Answer("Yes", tdr.Close).Count);
             Assert.False(tdr.IsDisposed);
 
-            // saved under a culture that writes a decimal comma
+            // saved in feet, under a culture that writes a decimal comma
             Find<NumericUpDown>(tdr, "numUpDownVop").Value = 70.5m;
+            Find<RadioButton>(tdr, "radioBtnFeet").Checked = true;
             string btrx = Path.Combine(folder, "wave.btrx");
             var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");

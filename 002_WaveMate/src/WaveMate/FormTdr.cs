@@ -652,6 +652,8 @@ namespace WaveMate
             wr.WriteElementString("Cursor1", Cursors[0].ToString(CultureInfo.InvariantCulture));
             wr.WriteElementString("Cursor2", Cursors[1].ToString(CultureInfo.InvariantCulture));
             wr.WriteElementString("VOP", numUpDownVop.Value.ToString(CultureInfo.InvariantCulture));
+            // The unit the axes and cursors above are in.
+            wr.WriteElementString("Unit", radioBtnFeet.Checked ? "Feet" : "Meter");
             wr.WriteEndElement();
 
             wr.WriteEndElement();
@@ -884,6 +886,16 @@ namespace WaveMate
                                     // rescales distances by the ratio to wasVop, so it comes before
                                     // the saved axes and cursors, which are already at this VOP.
                                     numUpDownVop.Value = vop;
+                                    // The saved unit is set the same way, before the axes and
+                                    // cursors in that unit. A file without it keeps the first
+                                    // file's unit.
+                                    if (rd.IsStartElement("Unit"))
+                                    {
+                                        if (rd.ReadElementContentAsString() == "Feet")
+                                            radioBtnFeet.Checked = true;
+                                        else
+                                            radioBtnMeter.Checked = true;
+                                    }
                                     SignalPlot.plt.settings.AxesDefaultSet(x1, x2, y1, y2);
                                     SetCursor(c1, c2);
 

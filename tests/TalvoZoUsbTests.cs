@@ -53,7 +53,7 @@ namespace Tests
             int progress = 0;
             usb.FileListProgress += (s, e) => progress = ((ProgressEventArgs)e).Progress;
             usb.FileListCompleted += (s, e) => code = ((CompleteEventArgs)e).Code;
-            Assert.True(CaldelixDeviceProcess.Poll(usb.FileList));
+            Assert.True(CaldelixDeviceProcess.Poll(() => usb.FileList() && code != 0)); // the completed event follows the done flag
             Assert.Equal(usb.DC_SUCCESS, code);
             Assert.Equal(100, progress);
             Assert.Equal(new[] { "big.caldelix", "wave1.caldelix" }, usb.FileLists);

@@ -4,7 +4,6 @@ using System.IO.Ports;
 using System.Linq;
 using System.Management;
 using System.IO;
-using static System.Console;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using System.Diagnostics;
@@ -136,7 +135,7 @@ namespace TalvoZo
         {
             // The "." between the VID and PID parts matches any single character, so a key such as
             // "VID_1234&PID_5678" matches when Vid is "1234" and Pid is "5678". Case is ignored.
-            var threadRegex = new Regex(string.Format("^VID_{0}.PID_{1}", this.Vid, this.Pid), RegexOptions.IgnoreCase);  //검색을 위한 프로덕트 식별 Regex 준비
+            var vidPidRegex = new Regex(string.Format("^VID_{0}.PID_{1}", this.Vid, this.Pid), RegexOptions.IgnoreCase);  //검색을 위한 프로덕트 식별 Regex 준비
 
             List<string> ports = new List<string>();
 
@@ -156,7 +155,7 @@ namespace TalvoZo
                     foreach (string keyTwo in rk3.GetSubKeyNames())
                     {
                         // 정규식과 매칭되는 키 패스 탐색
-                        if (threadRegex.Match(keyTwo).Success)
+                        if (vidPidRegex.Match(keyTwo).Success)
                         {
                             var rk4 = rk3.OpenSubKey(keyTwo);
 
@@ -174,7 +173,7 @@ namespace TalvoZo
                                     // reports it now.
                                     if (!string.IsNullOrEmpty(name) && (System.IO.Ports.SerialPort.GetPortNames()).Contains(name))
                                     {
-                                        ports.Add((string)rk5.GetValue("PortName"));
+                                        ports.Add(name);
                                     }
                                 }
                             }
@@ -229,12 +228,12 @@ namespace TalvoZo
                     {
                         string[] portnames = SerialPort.GetPortNames();
                         var ports = searcher.Get().Cast<ManagementBaseObject>().ToList();
-                        var tList = (from n in portnames
-                                     join p in ports on n equals p["DeviceID"].ToString()
-                                     select n).ToArray();
+                        var presentPortNames = (from n in portnames
+                                                join p in ports on n equals p["DeviceID"].ToString()
+                                                select n).ToArray();
 
                         // 검색된 포트목록에 연결상태를 확인해야하는 포트가 있는지 확인
-                        if (tList.Contains(serialPortName))
+                        if (presentPortNames.Contains(serialPortName))
                         {
                             return serialPort.IsOpen;
                         }
@@ -745,7 +744,7 @@ namespace TalvoZo
                     copyLength = fileSize - (packetCounter * msgSize);
                 }
 
-                Array.Copy(updateFile, (long)(packetCounter * msgSize), msg, 0L, (long)copyLength);
+                Array.Copy(updateFile, packetCounter * msgSize, msg, 0L, copyLength);
                 // The packet index goes first as 4 bytes, then the 32-byte payload.
                 frame = caldelixProtocol.MakeFrame(BitConverter.GetBytes(packetCounter), 4, msg, (byte)msgSize);
                 if (Send(frame) != frame.Length)
@@ -1107,11 +1106,11 @@ namespace TalvoZo
             Thread.Sleep(100);
 
             // 파일전송 시작
-            byte[] filelist = new byte[26];
+            byte[] nameField = new byte[26];
             // The name is sent as ASCII in a 26-byte field. Bytes after the name stay zero.
-            Array.Copy(Encoding.ASCII.GetBytes(FileTransferLists[0]), filelist, FileTransferLists[0].Length);
+            Array.Copy(Encoding.ASCII.GetBytes(FileTransferLists[0]), nameField, FileTransferLists[0].Length);
             // Index 0 in the header marks the file request.
-            frame = caldelixProtocol.MakeFrame(BitConverter.GetBytes((int)0), 4, filelist, (byte)filelist.Length);
+            frame = caldelixProtocol.MakeFrame(BitConverter.GetBytes(0), 4, nameField, nameField.Length);
             if (Send(frame) != frame.Length)
             {
                 FileTransferErrorFlag(DC_FAIL);
@@ -1186,7 +1185,7 @@ namespace TalvoZo
             Stopwatch sw2 = Stopwatch.StartNew();
             // The device sends data in chunks of at most 1024 bytes. A 2500-byte file comes as
             // 1024, 1024 and 452 bytes, each preceded by a 4-byte chunk index.
-            int fileWriteCounter = 1024;
+            int maxChunkSize = 1024;
 
             try
             {
@@ -1195,9 +1194,9 @@ namespace TalvoZo
                     int msgLen = 0;
                     while (remainingLength > 0)
                     {
-                        if (remainingLength > fileWriteCounter)
+                        if (remainingLength > maxChunkSize)
                         {
-                            msgLen = fileWriteCounter;
+                            msgLen = maxChunkSize;
                         }
                         else
                         {

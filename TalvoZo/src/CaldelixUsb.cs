@@ -607,32 +607,31 @@ namespace TalvoZo
                 goto _exit;
             }
             /* 펌웨어 업데이트를 위한 코드 */
-            UInt32 FileIndex = 0;
+            UInt32 chunkIndex = 0;
             // Chunks are always 32 bytes on the wire. The last partial chunk is zero-padded
             // because Data is cleared each round. For example, 100 bytes go as 4 chunks, the last
             // one carrying 4 real bytes.
             UInt32 Length = 32;
-            UInt32 LTX = 0;
+            UInt32 chunkLength = 0;
             UInt32 LeftByte = targetFileSize;
             byte[] Data = new byte[Length];
             ProgressEventArgs pe = new ProgressEventArgs();
-            System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
             // Leaving the loop on exit skips DC_SUCCESS below.
             while (LeftByte > 0 && SystemUpdateThreadExit == false)
             {
                 Array.Clear(Data, 0, Data.Length);
-                if ((targetFileSize - (FileIndex * Length)) >= Length)
+                if ((targetFileSize - (chunkIndex * Length)) >= Length)
                 {
-                    LTX = Length;
+                    chunkLength = Length;
                 }
                 else
                 {
-                    LTX = (uint)(targetFileSize - (FileIndex * Length));
+                    chunkLength = targetFileSize - (chunkIndex * Length);
                 }
-                Array.Copy(updateFile, FileIndex * Length, Data, 0, LTX);
+                Array.Copy(updateFile, chunkIndex * Length, Data, 0, chunkLength);
                 // The chunk index goes in the 4-byte header field so the device can place the
                 // data.
-                frame = caldelixProtocol.MakeFrame(BitConverter.GetBytes(FileIndex), 4, Data, (byte)Length);
+                frame = caldelixProtocol.MakeFrame(BitConverter.GetBytes(chunkIndex), 4, Data, (byte)Length);
                 if (Send(frame) != frame.Length)
                 {
                     SystemUpdateFrameError = true;
@@ -677,15 +676,13 @@ namespace TalvoZo
                         }
                     }
                 };
-                LeftByte -= LTX;
-                FileIndex++;
+                LeftByte -= chunkLength;
+                chunkIndex++;
                 pe.Progress = (int)(100L * (targetFileSize - LeftByte) / targetFileSize);
                 OnSystemUpdateProgress(pe);
             }
             if (SystemUpdateThreadExit == true)
                 goto _exit;
-            sw.Stop();
-            TimeSpan ts = sw.Elapsed;
             SystemUpdateCode = DC_SUCCESS; 
             /* 펌웨어 업데이트를 위한 코드 */
         _exit:
@@ -819,7 +816,6 @@ namespace TalvoZo
             string filename = string.Empty;
             FileLists.Clear();
             ProgressEventArgs pe = new ProgressEventArgs();
-            System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
             while (FileListIndex < TotalFileLists && FileListThreadExit == false)
             {
                 stopWatch.Restart();
@@ -858,8 +854,6 @@ namespace TalvoZo
                 pe.Progress = (int)(100 * FileListIndex) / (int)TotalFileLists;
                 OnFileListProgress(pe);
             }
-            sw.Stop();
-            TimeSpan ts = sw.Elapsed;
             FileListCompleteFlag();
         }
 
@@ -945,7 +939,7 @@ namespace TalvoZo
             byte[] filename = new byte[26];
             // The name is copied into a fixed 26-byte, zero-padded field. Longer names failed above.
             System.Array.Copy(ASCIIEncoding.ASCII.GetBytes(FileTransferLists[0]), filename, FileTransferLists[0].Length);
-            frame = caldelixProtocol.MakeFrame(BitConverter.GetBytes(0), 4, filename, (byte)filename.Length);
+            frame = caldelixProtocol.MakeFrame(BitConverter.GetBytes(0), 4, filename, filename.Length);
             if (Send(frame) != frame.Length)
             {
                 FileTransferErrorFlag(DC_FAIL);
@@ -989,7 +983,7 @@ namespace TalvoZo
                 return;
             }
             /* 파일 전송 */
-            UInt32 FileIndex = 0;
+            UInt32 chunkIndex = 0;
             UInt32 LeftByte = targetFileSize;
             // Create file
             string TransferPath = string.Empty;
@@ -1007,7 +1001,6 @@ namespace TalvoZo
                 return;
             }
             ProgressEventArgs pe = new ProgressEventArgs();
-            System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
             // Each raw block carries a 4-byte index followed by up to 1024 data bytes. For
             // example, 2500 bytes arrive as blocks of 1024, 1024 and 452.
             int ByteToRead = 1024;
@@ -1015,7 +1008,7 @@ namespace TalvoZo
                 using (FileStream fs = new FileStream(TransferPath, FileMode.Create, FileAccess.Write))
                 {
                     // Receive File
-                    int LTX = 0;
+                    int chunkLength = 0;
                     while (LeftByte > 0)
                     {
                         if (FileTransferExit)
@@ -1023,17 +1016,17 @@ namespace TalvoZo
                             FileTransferErrorFlag(DC_FAIL);
                             return;
                         }
-                        if ((long)LeftByte > ByteToRead)
+                        if (LeftByte > ByteToRead)
                         {
-                            LTX = ByteToRead;
+                            chunkLength = ByteToRead;
                         }
                         else
                         {
-                            LTX = (int)LeftByte;
+                            chunkLength = (int)LeftByte;
                         }
                         stopWatch.Restart();
-                        DataReceiveRawInit(LTX + 4);
-                        while (!DataReceiveRaw(LTX + 4))
+                        DataReceiveRawInit(chunkLength + 4);
+                        while (!DataReceiveRaw(chunkLength + 4))
                         {
                             if (FileTransferExit == true  || stopWatch.ElapsedMilliseconds > FRAME_TIMEOUT)
                             {
@@ -1041,8 +1034,8 @@ namespace TalvoZo
                                 return;
                             }
                         }
-                        LeftByte -= (uint)LTX;
-                        if (FileIndex != BitConverter.ToUInt32(FrameMsg.GetRange(0, 4).ToArray(), 0))
+                        LeftByte -= (uint)chunkLength;
+                        if (chunkIndex != BitConverter.ToUInt32(FrameMsg.GetRange(0, 4).ToArray(), 0))
                         {
                             frame = caldelixProtocol.MakeFrame(new byte[] { caldelixProtocol.A_END }, 1);
                             Send(frame);
@@ -1073,13 +1066,13 @@ namespace TalvoZo
                                 return;
                             }
                         }
-                        if (LTX > 0)
+                        if (chunkLength > 0)
                         {
-                            // Writes only the LTX data bytes after the index. Any extra bytes read
+                            // Writes only the chunkLength data bytes after the index. Any extra bytes read
                             // into FrameMsg are dropped.
-                            fs.Write(FrameMsg.GetRange(4, LTX).ToArray(), 0, LTX);
+                            fs.Write(FrameMsg.GetRange(4, chunkLength).ToArray(), 0, chunkLength);
                         }
-                        FileIndex++;
+                        chunkIndex++;
                         pe.Progress = (int)(100L * (targetFileSize - LeftByte) / targetFileSize);
                         OnFileTransferProgress(pe);
                     }
@@ -1090,8 +1083,6 @@ namespace TalvoZo
                 FileTransferErrorFlag(DC_FAIL);
                 return;
             }
-            sw.Stop();
-            TimeSpan ts = sw.Elapsed;
             FileTransferCompleteFlag();
         }
         // 저장 경로가 기준 폴더(미지정 시 현재 폴더) 안에 있는지 확인

@@ -109,7 +109,6 @@ namespace WaveMate
             if (FileExtension == ".btrx")
                 BtrxFilename = filename;
 
-            string temp = Path.ChangeExtension(Path.GetFileName(filename), ".btrx");
             // The working archive. Saving edits it in place and then copies it out, so the source
             // file is never opened for writing.
             TempFilename = Path.Combine(FileRootDirectory, FileHash + ".btrx");
@@ -246,11 +245,10 @@ namespace WaveMate
         {
             // Use djb2 hash
             UInt64 hash = 5381;
-            string _str = path;
             // The ulong arithmetic is unchecked by default, so long paths wrap instead of
             // throwing. The same path always gives the same hash, so reopening a file reuses the
             // same temp file names.
-            foreach (char c in _str)
+            foreach (char c in path)
                 hash = ((hash << 5) + hash) + c; // hash * 33 + c
 
             FileHash = hash.ToString();
@@ -289,8 +287,7 @@ namespace WaveMate
                 return;
 
             // DoubleBuffered is protected on Control, so it is set through reflection.
-            Type dgvType = typeof(Control);
-            PropertyInfo pi = dgvType.GetProperty(
+            PropertyInfo pi = typeof(Control).GetProperty(
                 "DoubleBuffered",
                 BindingFlags.Instance | BindingFlags.NonPublic);
             pi.SetValue(c, true, null);
@@ -336,13 +333,13 @@ namespace WaveMate
         {
             var p = new ScottPlotDev2.ScottPlotUC()
             {
-                Anchor = ((AnchorStyles)(AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right)),
+                Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
                 Location = new System.Drawing.Point(3, 3),
                 Size = new System.Drawing.Size(542, 187),
                 plt = { 
                     settings = {
                         title = string.Empty,
-                        fontTitle = new Font("Segoe UI Symbol", 10F, ((FontStyle)(FontStyle.Bold))),
+                        fontTitle = new Font("Segoe UI Symbol", 10F, FontStyle.Bold),
                         axisLabelX = string.Empty,
                         axisLabelY = string.Empty,
                      }
@@ -397,12 +394,12 @@ namespace WaveMate
         {
             // The tab name and the info control name are the file name without its extension.
             // LoadFileInfo, the XML loader and the reports match files by this name.
-            var hashname = Path.GetFileNameWithoutExtension(filename);
+            var baseName = Path.GetFileNameWithoutExtension(filename);
             var tdrfileinfo = new TdrFileInfo();
             tdrfileinfo.BackColor = Color.Transparent;
             tdrfileinfo.Dock = DockStyle.Fill;
             tdrfileinfo.Location = new Point(5, 5);
-            tdrfileinfo.Name = hashname;
+            tdrfileinfo.Name = baseName;
             tdrfileinfo.TextEdited += Info_TextEdited;
             FileInfos.Add(tdrfileinfo);
 
@@ -414,8 +411,8 @@ namespace WaveMate
             tabpage.Size = new System.Drawing.Size(513, 149);
             tabpage.UseVisualStyleBackColor = true;
             tabpage.TabIndex = 99;
-            tabpage.Name = hashname;
-            tabpage.Text = "  " + hashname + "  ";
+            tabpage.Name = baseName;
+            tabpage.Text = "  " + baseName + "  ";
             Filetabs.Add(tabpage);
             tabControl1.Controls.Add(tabpage);
 
@@ -452,9 +449,8 @@ namespace WaveMate
             return (byte)crc;
         }
 
-        private double Calc_DoubleSqrt(double x)
+        private double FourthRoot(double x)
         {
-            // This is a fourth root, not a square root.
             return Math.Pow(x, 0.25);
         }
 
@@ -502,54 +498,38 @@ namespace WaveMate
             string filename = Path.GetFileName(header.Filename);
             string filedesc = string.Empty;
 
-            desc = "[FILE] " + filename;
-            // Only the last assignment to desc before it is read matters. Here that is the UID in
-            // hex.
-            desc = string.Format("{0}.{1}.{2}.{3}", header.Version[0], header.Version[1], header.Version[2], header.Version[3]);
             desc = header.Filetime.ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             // The invariant format gives "date time", so tokens[0] is the date and tokens[1] is
             // the time.
             string[] tokens = desc.Split(' ');
             desc = header.Uid.ToString("X8");
-            filedesc += string.Format(UIStrings.GetString("FrmTdr_LblModel", "Model") + ": " + header.Modelname, Array.Empty<object>()) + Environment.NewLine;
-            filedesc += string.Format(UIStrings.GetString("FrmTdr_LblUID", "UID") + ": " + desc, Array.Empty<object>()) + Environment.NewLine;
-            filedesc += string.Format(UIStrings.GetString("FrmTdr_LblDate", "Date") + ": " + tokens[0], Array.Empty<object>()) + Environment.NewLine;
-            filedesc += string.Format(UIStrings.GetString("FrmTdr_LblTime", "Time") + ": " + tokens[1], Array.Empty<object>()) + Environment.NewLine;
+            filedesc += UIStrings.GetString("FrmTdr_LblModel", "Model") + ": " + header.Modelname + Environment.NewLine;
+            filedesc += UIStrings.GetString("FrmTdr_LblUID", "UID") + ": " + desc + Environment.NewLine;
+            filedesc += UIStrings.GetString("FrmTdr_LblDate", "Date") + ": " + tokens[0] + Environment.NewLine;
+            filedesc += UIStrings.GetString("FrmTdr_LblTime", "Time") + ": " + tokens[1] + Environment.NewLine;
 
-            if (header.Unit == UNIT_FEET) desc = "Feet" ; else desc = "Meter";
-            desc = string.Format("{0:F2}ns", header.Pulse);
             filedesc += UIStrings.GetString("FrmTdr_LblPulseWidth", "Pulse Width");
             // Pulse is in ns. Values of 1000 or more print in µs, and values under 1 print in ps,
             // e.g. 0.25 gives "250ps".
             if (header.Pulse >= 1000)
             {
-                filedesc += string.Format(string.Format(": {0:F0}us", header.Pulse / 1000), Array.Empty<object>()) + Environment.NewLine;
+                filedesc += string.Format(": {0:F0}us", header.Pulse / 1000) + Environment.NewLine;
             }
             else if(header.Pulse >= 1)
             {
-                filedesc += string.Format(string.Format(": {0:F0}ns", header.Pulse), Array.Empty<object>()) + Environment.NewLine;
+                filedesc += string.Format(": {0:F0}ns", header.Pulse) + Environment.NewLine;
             }
             else
             {
-                filedesc += string.Format(string.Format(": {0:F0}ps", header.Pulse * 1000), Array.Empty<object>()) + Environment.NewLine;
+                filedesc += string.Format(": {0:F0}ps", header.Pulse * 1000) + Environment.NewLine;
             }
 
             desc = string.Format("{0:F2}%", header.Vop);
-            filedesc += string.Format("VOP: " + desc, Array.Empty<object>()) + Environment.NewLine;
+            filedesc += "VOP: " + desc + Environment.NewLine;
             desc = string.Format("{0}ohm", header.Zo);
-            filedesc += string.Format(UIStrings.GetString("FrmTdr_LblOutZ", "Out Z") + ": " + desc, Array.Empty<object>()) + Environment.NewLine;
+            filedesc += UIStrings.GetString("FrmTdr_LblOutZ", "Out Z") + ": " + desc + Environment.NewLine;
             desc = string.Format("{0:F1}%", header.Thres);
-            filedesc += string.Format(UIStrings.GetString("FrmTdr_LblThreshold", "Threshold") + ": " + desc, Array.Empty<object>()) + Environment.NewLine;
-            desc = header.ZoomX.ToString();
-            desc = header.ZoomY.ToString();
-            desc = header.OffsetX.ToString();
-            desc = header.OffsetY.ToString();
-            desc = header.Cursor1.ToString();
-            desc = header.Cursor2.ToString();
-            desc = header.ZeroPoint.ToString();
-            desc = header.MaxPoint.ToString();
-            desc = header.MaxVal.ToString();
-            desc = string.Format("{0:F1}", header.Ground);
+            filedesc += UIStrings.GetString("FrmTdr_LblThreshold", "Threshold") + ": " + desc + Environment.NewLine;
 
             // Filled into the info control with the same extension-less name.
             foreach (var info in FileInfos)
@@ -847,12 +827,10 @@ namespace WaveMate
                                                 // extension.
                                                 if (fname.Equals(info.Name + ".caldelix"))
                                                 {
-                                                    string record;
-                                                    info.TxtOperator.Text = record = rd.ReadElementContentAsString("Operator", "");
-                                                    info.TxtLocation.Text = record = rd.ReadElementContentAsString("Location", "");
-                                                    info.TxtTag.Text = record = rd.ReadElementContentAsString("Tag", "");
-                                                    record = rd.ReadElementContentAsString("Note", "");
-                                                    info.TxtNote.Text = record.Replace("\n", Environment.NewLine);
+                                                    info.TxtOperator.Text = rd.ReadElementContentAsString("Operator", "");
+                                                    info.TxtLocation.Text = rd.ReadElementContentAsString("Location", "");
+                                                    info.TxtTag.Text = rd.ReadElementContentAsString("Tag", "");
+                                                    info.TxtNote.Text = rd.ReadElementContentAsString("Note", "").Replace("\n", Environment.NewLine);
 
                                                     break;
                                                 }
@@ -923,7 +901,7 @@ namespace WaveMate
         private int VerifyModelType(byte model)
         {
             // Only the low four bits are compared. Any value other than 0xE is treated as model 5.
-            model = (byte)((int)model & 0xF);
+            model = (byte)(model & 0xF);
             if (model == 0xE) // CALDELIX7000 series
                 return ModelType7;
             
@@ -935,14 +913,14 @@ namespace WaveMate
             // The sample is expanded by (|v| / half-scale)^0.25 before conversion, which stretches
             // large amplitudes. Example: v = 8191.5 gives a factor of 1, so 8191.5 / 16384 × 2 ×
             // 3.2134873 ≈ 3.213 V on model 5.
-            return ConvertDataToVoltage(modelType, (Calc_DoubleSqrt(Math.Abs(value) / (EXT_ADC_MAX / 2.0))) * value);
+            return ConvertDataToVoltage(modelType, (FourthRoot(Math.Abs(value) / (EXT_ADC_MAX / 2.0))) * value);
         }
 
         private double ReverseSmartZoom(int modelType, double value)
         {
             // Inverse of ForwardSmartZoom for magnitude only: y = v^1.25 / h^0.25 gives v = (y ×
             // h^0.25)^0.8. The sign is not recovered because of Math.Abs.
-            return Math.Pow((ConvertVoltageToData(modelType, Math.Abs(value)) * Calc_DoubleSqrt(EXT_ADC_MAX / 2.0)), 0.8);
+            return Math.Pow((ConvertVoltageToData(modelType, Math.Abs(value)) * FourthRoot(EXT_ADC_MAX / 2.0)), 0.8);
         }
 
         private bool LoadCaldelixFile(string filename, byte[] file)
@@ -1040,34 +1018,33 @@ namespace WaveMate
 
             // The year is stored as an offset from 2000. Out-of-range month, day or time bytes
             // make the DateTime constructor throw, and the file is refused as corrupted.
-            DateTime dt = new DateTime(2000 + file[_pos++],
+            header.Filetime = new DateTime(2000 + file[_pos++],
                                         file[_pos++],
                                         file[_pos++],
                                         file[_pos++],
                                         file[_pos++],
                                         file[_pos++]);
-            header.Filetime = dt;
 
             header.Uid = BitConverter.ToUInt32(file, _pos);
             _pos += 4;
 
             header.Unit = file[_pos++];
 
-            int tmp = BitConverter.ToUInt16(file, _pos);
+            int pulseIndex = BitConverter.ToUInt16(file, _pos);
             // Need to verify model type; CALDELIX5000, CALDELIX7000
             if (header.Modeltype == ModelType7) {
                 // The stored value is an index into the pulse-width table. An out-of-range index
                 // falls back to the first entry. Model 7 values are divided by 1000, so Pulse is
                 // in ns either way, e.g. index 2 gives 1000 / 1000 = 1 ns.
-                if (tmp < PULSE_WIDTH7.Length)
-                    header.Pulse = (float)(PULSE_WIDTH7[tmp] / 1000.0);
+                if (pulseIndex < PULSE_WIDTH7.Length)
+                    header.Pulse = (float)(PULSE_WIDTH7[pulseIndex] / 1000.0);
                 else
                     header.Pulse = PULSE_WIDTH7[0] / 1000.0f;
             }
             else
             {
-                if (tmp < PULSE_WIDTH5.Length)
-                    header.Pulse = PULSE_WIDTH5[tmp];
+                if (pulseIndex < PULSE_WIDTH5.Length)
+                    header.Pulse = PULSE_WIDTH5[pulseIndex];
                 else
                     header.Pulse = PULSE_WIDTH5[0];
             }
@@ -1176,24 +1153,24 @@ namespace WaveMate
             _pos++; // Control Bit
             _pos += fine_zero * 2;
             header.RawData = new ushort[sampleCount];
-            double[] tmp_data = new double[sampleCount];
-            double tmp_value;
+            double[] voltages = new double[sampleCount];
+            double rawSample;
             for (int i = 0; i < sampleCount * 2; i += 2)
             {
-                tmp_value = BitConverter.ToUInt16(file, _pos + i);
-                header.RawData[i / 2] = (ushort)tmp_value;
+                rawSample = BitConverter.ToUInt16(file, _pos + i);
+                header.RawData[i / 2] = (ushort)rawSample;
                 // The ground level is subtracted from the plotted value only. RawData keeps the
                 // unshifted ADC words, which UpdateReturnLoss uses.
-                tmp_value -= header.Ground; // - GND
+                rawSample -= header.Ground; // - GND
 
-                tmp_data[i / 2] = ForwardSmartZoom(header.Modeltype, tmp_value);
+                voltages[i / 2] = ForwardSmartZoom(header.Modeltype, rawSample);
             }
 
             // The header positions are rebased here to sample indices, matching what the range
             // check above tested for MaxPoint.
             header.ZeroPoint = header.ZeroPoint / DIGITAL_ZOOM_X - fine_zero;
             header.MaxPoint = header.MaxPoint / DIGITAL_ZOOM_X - fine_zero;
-            header.MaxValF = Math.Abs(tmp_data[header.MaxPoint]);
+            header.MaxValF = Math.Abs(voltages[header.MaxPoint]);
             header.OffsetX = header.OffsetX / DIGITAL_ZOOM_X - fine_zero;
 
             header.Cursor1 = header.Cursor1 / DIGITAL_ZOOM_X - fine_zero;
@@ -1205,10 +1182,10 @@ namespace WaveMate
                 radioBtnFeet.Checked = header.Unit == UNIT_FEET;
             // The X axis is distance from ZeroPoint, so samples before the zero point get negative
             // distances.
-            double[] xs = GetDistanceAxis(header.ZeroPoint, tmp_data.Length, header.Step, header.Vop);
+            double[] xs = GetDistanceAxis(header.ZeroPoint, voltages.Length, header.Step, header.Vop);
             // The plot color is picked by load order. The same index is used for tabs, legends and
             // report text.
-            SignalPlot.plt.data.AddScatter(xs, tmp_data, 0, null, MarkerShape.none, 1.0f, PlotColors[Fileheaders.Count - 1], LineStyle.Solid);
+            SignalPlot.plt.data.AddScatter(xs, voltages, 0, null, MarkerShape.none, 1.0f, PlotColors[Fileheaders.Count - 1], LineStyle.Solid);
 
             // Cursors and default axes come only from the first file. Later files are plotted on
             // the same axes.
@@ -1228,9 +1205,9 @@ namespace WaveMate
 
                 // Half the screen height in ADC units is converted to volts, giving a symmetric Y
                 // range around the vertical offset. ZoomY is scaled by 1/64.
-                double rTemp = ConvertDataToVoltage(header.Modeltype, WAVE_GRAPH_HEIGHT / (header.ZoomY / 64.0)) / 2.0; // Ext ADC: 0x3FFF
-                double rAddI = ConvertDataToVoltage(header.Modeltype, (header.OffsetY + WAVE_VISUAL_OFFSET) / (header.ZoomY / 64.0));
-                SignalPlot.plt.settings.AxesDefaultSet(axisMinX, axisMaxX, -rTemp - rAddI, rTemp - rAddI);
+                double halfSpanY = ConvertDataToVoltage(header.Modeltype, WAVE_GRAPH_HEIGHT / (header.ZoomY / 64.0)) / 2.0; // Ext ADC: 0x3FFF
+                double offsetVoltsY = ConvertDataToVoltage(header.Modeltype, (header.OffsetY + WAVE_VISUAL_OFFSET) / (header.ZoomY / 64.0));
+                SignalPlot.plt.settings.AxesDefaultSet(axisMinX, axisMaxX, -halfSpanY - offsetVoltsY, halfSpanY - offsetVoltsY);
             }
 
             UpdateReturnLoss();
@@ -1497,8 +1474,7 @@ namespace WaveMate
 
                     // The axis is rebuilt from the headers with the current VOP and unit, so the
                     // scaling by coeff applies only to cursors and axis limits.
-                    double[] dxs = GetDistanceAxis(Fileheaders[index].ZeroPoint, ys.Length, Fileheaders[index].Step, (double)numUpDownVop.Value);
-                    (obj as Scatter).xs = dxs;
+                    (obj as Scatter).xs = GetDistanceAxis(Fileheaders[index].ZeroPoint, ys.Length, Fileheaders[index].Step, (double)numUpDownVop.Value);
 
                     index++;
                 }
@@ -1599,7 +1575,7 @@ namespace WaveMate
         private Image ResizeImage(Image image, int new_width, int new_height)
         {
             Bitmap new_image = new Bitmap(new_width, new_height);
-            Graphics g = Graphics.FromImage((Image)new_image);
+            Graphics g = Graphics.FromImage(new_image);
             g.InterpolationMode = InterpolationMode.High;
             g.DrawImage(image, 0, 0, new_width, new_height);
             return new_image;
@@ -1619,22 +1595,20 @@ namespace WaveMate
                 float xRatio = (float)source.Width / (float)source.Height;
                 if (xRatio >= 1) // Wide rectangle
                 {
-                    float scale = (float)(destinationBounds.Width / sourceBounds.Width);
+                    float scale = destinationBounds.Width / sourceBounds.Width;
 
-                    float des_height = (float)destinationBounds.Width;
-                    float src_height = (float)sourceBounds.Height * scale;
-                    float want = (float)destinationBounds.Height - src_height;
+                    float src_height = sourceBounds.Height * scale;
+                    float want = destinationBounds.Height - src_height;
 
                     gr.DrawImage(source, 0, (want) / 2f, destinationBounds.Width, src_height);
                     return scaledImage;
                 }
                 else
                 {
-                    float scale = (float)(destinationBounds.Height / sourceBounds.Height);
+                    float scale = destinationBounds.Height / sourceBounds.Height;
 
-                    float des_width = (float)destinationBounds.Height;
-                    float src_width = (float)sourceBounds.Width * scale;
-                    float want = (float)destinationBounds.Width - src_width;
+                    float src_width = sourceBounds.Width * scale;
+                    float want = destinationBounds.Width - src_width;
 
                     gr.DrawImage(source, (want) / 2f, 0, src_width, destinationBounds.Height);
                     return scaledImage;
@@ -1694,7 +1668,7 @@ namespace WaveMate
             Application.DoEvents(); // ThreadSleep
 
             Metafile mf = new Metafile(CaptureFilename, hdc, new Rectangle(0, 0, (int)(width * dpiX), (int)(height * dpiY)), MetafileFrameUnit.Pixel);
-            Graphics m = Graphics.FromImage((Image)mf);
+            Graphics m = Graphics.FromImage(mf);
 
             // The plot is rendered at metafile size for the capture. Render(true) below restores
             // the on-screen size.
@@ -1788,9 +1762,9 @@ namespace WaveMate
                                 .Replace(FormatRtfKeyword("UID"), Fileheaders[i].Uid.ToString("X8"))
                                 .Replace(FormatRtfKeyword("Date"), Fileheaders[i].Filetime.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture))  // Use Invariant to make sure to wite ASCii.
                                 .Replace(FormatRtfKeyword("Time"), Fileheaders[i].Filetime.ToString("HH:mm:ss", CultureInfo.InvariantCulture))
-                                .Replace(FormatRtfKeyword("Pulse"), (Fileheaders[i].Pulse >= 1000) ? string.Format(string.Format("{0:F0}us", Fileheaders[i].Pulse / 1000), Array.Empty<object>()) 
-                                                                    : (Fileheaders[i].Pulse >= 1) ? string.Format(string.Format("{0:F0}ns", Fileheaders[i].Pulse), Array.Empty<object>())
-                                                                    : string.Format(string.Format("{0:F0}ps", Fileheaders[i].Pulse * 1000), Array.Empty<object>()))
+                                .Replace(FormatRtfKeyword("Pulse"), (Fileheaders[i].Pulse >= 1000) ? string.Format("{0:F0}us", Fileheaders[i].Pulse / 1000) 
+                                                                    : (Fileheaders[i].Pulse >= 1) ? string.Format("{0:F0}ns", Fileheaders[i].Pulse)
+                                                                    : string.Format("{0:F0}ps", Fileheaders[i].Pulse * 1000))
                                 .Replace(FormatRtfKeyword("Vop"), Fileheaders[i].Vop.ToString("F1"))
                                 .Replace(FormatRtfKeyword("OutZ"), Fileheaders[i].Zo.ToString());
 
@@ -1846,7 +1820,7 @@ namespace WaveMate
             {
             }
 
-            printDocument.Header = string.Format("WaveMate Report\t\tBRIVOFEN Inc. (http://www.brivofen.example)", Array.Empty<object>());
+            printDocument.Header = "WaveMate Report\t\tBRIVOFEN Inc. (http://www.brivofen.example)";
             printDocument.Footer = string.Format("{0}\t{1}\tPage [page] of [pages]", DateTime.Today.ToShortDateString(), DateTime.Now.ToShortTimeString());
         }
 
@@ -1880,11 +1854,10 @@ namespace WaveMate
 
             int defSpacingR = 40;
             Font fntSmallRpt = new Font("Segoe UI", 9, FontStyle.Bold);
-            Font fntPage = fntSmallRpt;
 
             var asmb = new AssyInfo();
-            string foo = string.Format(Assembly.GetExecutingAssembly().GetName().Name + " " + UIStrings.GetString("FrmTdr_LblReport", "Report") + "\t\t" + asmb.Company + " (" + asmb.Website + ")", Array.Empty<object>());
-            string bar = string.Format("{0}\t{1}\t{2} {3}", 
+            string headerText = Assembly.GetExecutingAssembly().GetName().Name + " " + UIStrings.GetString("FrmTdr_LblReport", "Report") + "\t\t" + asmb.Company + " (" + asmb.Website + ")";
+            string footerText = string.Format("{0}\t{1}\t{2} {3}", 
                     DateTime.Today.ToString("d", new CultureInfo(Settings.Default.Localization)),
                     DateTime.Now.ToString("t", new CultureInfo(Settings.Default.Localization)),
                     UIStrings.GetString("FrmTdr_RptPage", "Page"), PageIndex + 1);
@@ -1894,13 +1867,13 @@ namespace WaveMate
             rec.Height = e.MarginBounds.Top;
             e.Graphics.DrawLine(Pens.Black, rec.Left, rec.Bottom, rec.Right, rec.Bottom);
             rec.Height += defSpacingR;
-            RenderHeaderFooter(e, foo, fntSmallRpt, rec);
+            RenderHeaderFooter(e, headerText, fntSmallRpt, rec);
             rec = e.MarginBounds; // Top of Page Footer
             rec.Y = rec.Bottom;
             rec.Height = e.PageBounds.Bottom - rec.Y;
             e.Graphics.DrawLine(Pens.Black, rec.Left, rec.Top, rec.Right, rec.Top);
             rec.Height -= defSpacingR;
-            RenderHeaderFooter(e, bar, fntPage, rec);
+            RenderHeaderFooter(e, footerText, fntSmallRpt, rec);
 
             if (PageIndex == 0)
             {
@@ -2055,28 +2028,28 @@ namespace WaveMate
             string str = "";
             int interval = 13;
             int gapSpacing = 10;
-            int safeMargin = 0;
+            int blockHeight = 0;
             // Minimum block height: seven fixed lines of model data plus padding. A block grows
             // when the notes column is taller.
-            int backHeight = ((int)fntDefault.Height + interval) * 7 + 11;
+            int backHeight = (fntDefault.Height + interval) * 7 + 11;
             int size_h = 0;
-            int remain_pixel = 0;
+            int overflow_pixel = 0;
             for (int i = LastFileInfoIndex; i < FileInfos.Count; i++)
             {
 
                 size_h = (int)GetHeightOfFileInfo(e, FileInfos[i], fntDefault, fmt, posRight - posSizeW - 12) + 20 + 4;
-                safeMargin = (backHeight > size_h) ? backHeight : size_h;
+                blockHeight = (backHeight > size_h) ? backHeight : size_h;
 
                 // A positive value is how far the block would run past the bottom margin, less 10
                 // px.
-                remain_pixel = ((posY + posSizeH) + safeMargin) - ((e.MarginBounds.Top + e.MarginBounds.Height) - 10);
-                if (remain_pixel > 0) // NOT_ENOUGH_1
+                overflow_pixel = ((posY + posSizeH) + blockHeight) - ((e.MarginBounds.Top + e.MarginBounds.Height) - 10);
+                if (overflow_pixel > 0) // NOT_ENOUGH_1
                 {
                     // The first block on a continuation page is clipped to the page instead of
                     // being pushed again, which would loop forever.
                     if (PageIndex > 0 && i == LastFileInfoIndex) // overflow first page
                     {
-                        safeMargin = ((e.MarginBounds.Top + e.MarginBounds.Height) - 10) - (posY + posSizeH);
+                        blockHeight = ((e.MarginBounds.Top + e.MarginBounds.Height) - 10) - (posY + posSizeH);
                     }
                     else
                     {
@@ -2093,11 +2066,11 @@ namespace WaveMate
                 e.Graphics.FillRectangle(spbFill, rec);
                 e.Graphics.DrawString(FileInfos[i].Name, fntBold, new SolidBrush(PlotColors[i]), posLeft + 6, posY + 5);
 
-                rec = new Rectangle(posLeft, posY + posSizeH, posSizeW, safeMargin); // FileInfos[i] is derived
+                rec = new Rectangle(posLeft, posY + posSizeH, posSizeW, blockHeight); // FileInfos[i] is derived
                 e.Graphics.DrawRectangle(lpnBorder, rec);
                 e.Graphics.FillRectangle(new SolidBrush(Color.White), rec);
                 str = UIStrings.GetString("FrmTdr_LblModel", "Model") + ": " + Fileheaders[i].Modelname;
-                var frec = new Rectangle(posLeft + 6, posY + posSizeH + 11, posSizeW - 12, (int)fntDefault.Height); // varies with fonts
+                var frec = new Rectangle(posLeft + 6, posY + posSizeH + 11, posSizeW - 12, fntDefault.Height); // varies with fonts
                 e.Graphics.DrawString(str, fntDefault, Brushes.Black, frec, fmt);
 
                 frec.Y += frec.Height + interval;
@@ -2127,7 +2100,7 @@ namespace WaveMate
                 str = UIStrings.GetString("FrmTdr_LblOutZ", "Out Z") + ": " + Fileheaders[i].Zo.ToString() + "Ohm";
                 e.Graphics.DrawString(str, fntDefault, Brushes.Black, frec, fmt);
 
-                rec = new Rectangle(posLeft + posSizeW, posY + posSizeH, posRight - posSizeW, safeMargin);
+                rec = new Rectangle(posLeft + posSizeW, posY + posSizeH, posRight - posSizeW, blockHeight);
                 e.Graphics.DrawRectangle(lpnBorder, rec);
                 e.Graphics.FillRectangle(new SolidBrush(Color.White), rec);
                 str = UIStrings.GetString("FrmTdr_LblOperator", "Operator") + ": " + FileInfos[i].TxtOperator.Text;
@@ -2152,14 +2125,14 @@ namespace WaveMate
                 size = e.Graphics.MeasureString(str, fntDefault, posRight - posSizeW - 12, fmt);
                 // When the block was clipped, the note height is reduced by the overflow so it
                 // stays inside the box.
-                if (remain_pixel > 0 && size.Height >= remain_pixel)
+                if (overflow_pixel > 0 && size.Height >= overflow_pixel)
                 {
-                    size.Height -= remain_pixel;
+                    size.Height -= overflow_pixel;
                 }
                 frec.Height = (int)size.Height + 1;
                 e.Graphics.DrawString(str, fntDefault, Brushes.Black, frec, fmt);
 
-                posY += posSizeH + safeMargin + 31;
+                posY += posSizeH + blockHeight + 31;
             }
 
             e.HasMorePages = false;
@@ -2181,15 +2154,15 @@ namespace WaveMate
         private void RenderHeaderFooter(PrintPageEventArgs e, string text, Font font, Rectangle rc)
         {
             // Tab-separated parts are drawn left, centre and right in the same rectangle.
-            string[] tmp = text.Split('\t');
-            if (tmp.Length > 0)
-                RenderPart(e, tmp[0], font, Brushes.Black, rc, StringAlignment.Near);
+            string[] parts = text.Split('\t');
+            if (parts.Length > 0)
+                RenderPart(e, parts[0], font, Brushes.Black, rc, StringAlignment.Near);
 
-            if (tmp.Length > 1)
-                RenderPart(e, tmp[1], font, Brushes.Black, rc, StringAlignment.Center);
+            if (parts.Length > 1)
+                RenderPart(e, parts[1], font, Brushes.Black, rc, StringAlignment.Center);
 
-            if (tmp.Length > 2)
-                RenderPart(e, tmp[2], font, Brushes.Black, rc, StringAlignment.Far);
+            if (parts.Length > 2)
+                RenderPart(e, parts[2], font, Brushes.Black, rc, StringAlignment.Far);
         }
 
         private void RenderPart(PrintPageEventArgs e, string text, Font font, Brush brush, Rectangle rc, StringAlignment align)
@@ -2208,12 +2181,12 @@ namespace WaveMate
             TabPage tb = tc.TabPages[e.Index];
 
             // Tabs are colored with their file's plot color, so tab order must match load order.
-            using (Brush text_brush = new SolidBrush(PlotColors[e.Index]))
+            using (Brush fill_brush = new SolidBrush(PlotColors[e.Index]))
             {
                 Rectangle Item_Rect = e.Bounds;
 
                 // Fill the background in the plot color
-                e.Graphics.FillRectangle(text_brush, e.Bounds);
+                e.Graphics.FillRectangle(fill_brush, e.Bounds);
 
                 // Now rerender the tab header text to fix the RightToLeft issue
                 Item_Rect.Offset(1, 1);

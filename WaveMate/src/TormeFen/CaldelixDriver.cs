@@ -17,7 +17,7 @@ namespace TormeFen
         {
             var tcs = new TaskCompletionSource<int>();
 
-            var check = new Process
+            var installer = new Process
             {
                 StartInfo = { FileName = "DriverInstaller.exe" },
                 EnableRaisingEvents = true
@@ -25,20 +25,20 @@ namespace TormeFen
 
             // Exited fires only because EnableRaisingEvents is set; the task completes with the
             // installer's exit code.
-            check.Exited += (sender, args) =>
+            installer.Exited += (sender, args) =>
             {
-                tcs.SetResult(check.ExitCode);
-                check.Dispose();
+                tcs.SetResult(installer.ExitCode);
+                installer.Dispose();
             };
 
             try
             {
                 // If Start throws, Exited never fires, so the task completes here with -1.
-                check.Start();
+                installer.Start();
             }
             catch
             {
-                if (check != null) check.Dispose();
+                if (installer != null) installer.Dispose();
                 MessageBox.Show("Driver install error.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 tcs.SetResult(-1);
             }
@@ -60,10 +60,10 @@ namespace TormeFen
             {
                 foreach (var device in collect)
                 {
-                    string info = ((ManagementObject)device).GetPropertyValue("Status").ToString();
+                    string status = ((ManagementObject)device).GetPropertyValue("Status").ToString();
                     // Devices reporting "OK", "Degraded" or "Pred Fail" count as having a driver;
                     // any other status, or an error while reading, gives false.
-                    if (info.CompareTo("OK") == 0 || info.CompareTo("Degraded") == 0 || info.CompareTo("Pred Fail") == 0)
+                    if (status.CompareTo("OK") == 0 || status.CompareTo("Degraded") == 0 || status.CompareTo("Pred Fail") == 0)
                         return true;
                 }
             }

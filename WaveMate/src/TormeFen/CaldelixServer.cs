@@ -283,11 +283,11 @@ namespace TormeFen {
                 switch (progress.Status) {
                     case DownloadStatus.Completed: {
                         try {
-                            FileDownloadEventArgs ex = new FileDownloadEventArgs() {
+                            FileDownloadEventArgs args = new FileDownloadEventArgs() {
                                 Id = file.Id,
                                 Name = file.Name
                             };
-                            OnFileDownloadComplete(ex);
+                            OnFileDownloadComplete(args);
                         } catch {
 
                         }
@@ -295,27 +295,27 @@ namespace TormeFen {
                     break;
                     case DownloadStatus.Downloading: {
                         if (progressEvent) {
-                            FileDownloadEventArgs ex = new FileDownloadEventArgs() {
+                            FileDownloadEventArgs args = new FileDownloadEventArgs() {
                                 Id = file.Id
                             };
                             if (downloadSize == 0)
-                                ex.Progress = 0;
+                                args.Progress = 0;
                             else {
-                                ex.Progress = (int)(progress.BytesDownloaded * 100 / downloadSize);
-                                if (ex.Progress > 100)
-                                    ex.Progress = 100;
+                                args.Progress = (int)(progress.BytesDownloaded * 100 / downloadSize);
+                                if (args.Progress > 100)
+                                    args.Progress = 100;
                             }
-                            OnFileDownloadProgress(ex);
+                            OnFileDownloadProgress(args);
                         }
                     }
                     break;
                     case DownloadStatus.Failed: {
                         try {
-                            FileDownloadEventArgs ex = new FileDownloadEventArgs() {
+                            FileDownloadEventArgs args = new FileDownloadEventArgs() {
                                 Id = file.Id,
                                 Name = file.Name
                             };
-                            OnFileDownloadFail(ex);
+                            OnFileDownloadFail(args);
                         } catch {
 
                         }

@@ -43,7 +43,7 @@ namespace WaveMate
 
         private const byte StepFileTransferAsync = 20;
 
-        private byte currentStep = 0;
+        private byte currentStep = StepReady;
 
         /// <summary>
         /// Starts true so the first timer tick scans without waiting for a device-change message.
@@ -297,8 +297,8 @@ namespace WaveMate
                 {
                     item = new ListViewItem("");
                     item.SubItems.Add(filename);
-                    DateTime xx = GetDatetimeFromFilename(filename);
-                    item.SubItems.Add(xx.ToShortDateString() + " " + xx.ToShortTimeString());
+                    DateTime created = GetDatetimeFromFilename(filename);
+                    item.SubItems.Add(created.ToShortDateString() + " " + created.ToShortTimeString());
                     item.Checked = true;
                     this.listViewFile.Items.Add(item);
                 }
@@ -559,9 +559,9 @@ namespace WaveMate
             listViewFile.Enabled = false;
             btnDownload.Enabled = false;
 
-            var itemXX = listViewFile.FindItemWithText(caldelixUsb.FileTransferLists[0]);
-            itemXX.Selected = true;
-            itemXX.EnsureVisible();
+            var firstItem = listViewFile.FindItemWithText(caldelixUsb.FileTransferLists[0]);
+            firstItem.Selected = true;
+            firstItem.EnsureVisible();
             // Lets the selection repaint before the overwrite prompt can block the UI thread.
             Application.DoEvents();
 

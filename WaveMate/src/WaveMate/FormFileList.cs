@@ -17,7 +17,7 @@ namespace WaveMate
 
         private bool FileLocation = PcFileList;
         private string DirectoryPath = string.Empty;
-        private List<SortOrder> FileSortOder;
+        private List<SortOrder> FileSortOrder;
         private int FileSortColumn;
 
         private List<FileSystemWatcher> Watchers;
@@ -34,9 +34,9 @@ namespace WaveMate
             listViewFile.Columns.Add("Last Modified", 100, HorizontalAlignment.Left);
             // Each column keeps its own sort direction, indexed by column number, so there must be
             // one entry per column.
-            FileSortOder = new List<SortOrder>();
-            FileSortOder.Add(SortOrder.Ascending);
-            FileSortOder.Add(SortOrder.Ascending);
+            FileSortOrder = new List<SortOrder>();
+            FileSortOrder.Add(SortOrder.Ascending);
+            FileSortOrder.Add(SortOrder.Ascending);
             FileSortColumn = 0;
 
             // This must run after the columns are added, because it sets the widths of Columns[0]
@@ -189,7 +189,7 @@ namespace WaveMate
             // ordering.
             if (listViewFile.Items.Count > 0)
             {
-                listViewFile.ListViewItemSorter = new ListViewItemComparer(FileSortColumn, FileSortOder[FileSortColumn]);
+                listViewFile.ListViewItemSorter = new ListViewItemComparer(FileSortColumn, FileSortOrder[FileSortColumn]);
                 listViewFile.Sort();
             }
             listViewFile.EndUpdate();
@@ -228,17 +228,17 @@ namespace WaveMate
         {
             // Clicking a column flips that column's direction. The other column keeps its own
             // direction.
-            if (FileSortOder[e.Column] == SortOrder.Ascending)
+            if (FileSortOrder[e.Column] == SortOrder.Ascending)
             {
-                FileSortOder[e.Column] = SortOrder.Descending;
+                FileSortOrder[e.Column] = SortOrder.Descending;
             }
             else
             {
-                FileSortOder[e.Column] = SortOrder.Ascending;
+                FileSortOrder[e.Column] = SortOrder.Ascending;
             }
             FileSortColumn = e.Column;
 
-            listViewFile.ListViewItemSorter = new ListViewItemComparer(FileSortColumn, FileSortOder[FileSortColumn]);
+            listViewFile.ListViewItemSorter = new ListViewItemComparer(FileSortColumn, FileSortOrder[FileSortColumn]);
             listViewFile.Sort();
         }
         private void listViewFile_MouseDoubleClick(object sender, MouseEventArgs e)
